@@ -224,8 +224,6 @@ namespace SwDownload
             UpdateDebugWindow("----------------FHLoader_Configuration-----------------\r\n");
             try
             {
-                // Arguments are passed in the loader's own order, in which skipWriteAttr comes
-                // before alwaysValidateAttr, unlike the order of this method's parameters.
                 fhl.FHLoaderConfiguration(validationMode,
                                           memoryName, 
                                           targetName, 
@@ -233,8 +231,8 @@ namespace SwDownload
                                           maxPayloadSizeToTargetInBytes, 
                                           ackRawDataEveryNumPacketsAttr, 
                                           packetNumber, 
-                                          skipWriteAttr, 
                                           alwaysValidateAttr, 
+                                          skipWriteAttr, 
                                           useVerboseAttr);
                 UpdateDebugWindow("Firehose configure successfully\r\n");
                 return true;

@@ -99,11 +99,6 @@ namespace SwDownload
 
 
         /// <summary>
-        /// Gets or sets the actual error code received in the Sw Download Test Case
-        /// </summary>
-        public int SwDownloadErrCode { get; set; }
-        
-        /// <summary>
         /// Routine used to Display Information Regarding the Ec Code Received
         /// </summary>
         private string DisplayInfoOnErrorCodes(SwDownloadErrorCodes errorCode)
@@ -157,7 +152,7 @@ namespace SwDownload
                 case SwDownloadErrorCodes.SWDOWNLOAD_FAIL_NO_APIMAGE_TOOL_DIRECTORY_UploadAPImageUsingFastboot: displayError = ("SWDOWNLOAD_FAIL_NO_APIMAGE_TOOL_DIRECTORY_UploadAPImageUsingFastboot"); break;
                 case SwDownloadErrorCodes.SWDOWNLOAD_FAIL_EMPTY_COMMA_DELIMITED_FILE_UploadAPImageUsingFastboot: displayError = ("SWDOWNLOAD_FAIL_EMPTY_COMMA_DELIMITED_FILE_UploadAPImageUsingFastboot"); break;
                 case SwDownloadErrorCodes.SWDOWNLOAD_FAIL_TO_GET_FILE_NAMES: displayError = ("SWDOWNLOAD_FAIL_TO_GET_FILE_NAMES"); break;
-                case SwDownloadErrorCodes.SWDOWNLOAD_FAIL_TO_PROGRAM_COMMAND_UploadAPImageUsingFastboot: displayError = ("SWDOWNLOAD_FAIL_TO_PROGRAM_COMMAND1"); break;
+                case SwDownloadErrorCodes.SWDOWNLOAD_FAIL_TO_PROGRAM_COMMAND_UploadAPImageUsingFastboot: displayError = ("SWDOWNLOAD_FAIL_TO_PROGRAM_COMMAND_UploadAPImageUsingFastboot"); break;
                 case SwDownloadErrorCodes.SWDOWNLOAD_FAIL_INCORRECT_TOKEN_PROVIDED_ExecuteFastbootFlashCommand: displayError = ("SWDOWNLOAD_FAIL_INCORRECT_TOKEN_PROVIDED_ExecuteFastbootFlashCommand"); break;
                 case SwDownloadErrorCodes.SWDOWNLOAD_FAIL_NO_FASTBOOT_TOOL_DIRECTORY_ExecuteFastbootFlashCommand: displayError = ("SWDOWNLOAD_FAIL_NO_FASTBOOT_TOOL_DIRECTORY_ExecuteFastbootFlashCommand"); break;
                 case SwDownloadErrorCodes.SWDOWNLOAD_FAIL_INCORRECT_TOKEN_PROVIDED_ExecuteFastbootRebootCommand: displayError = ("SWDOWNLOAD_FAIL_INCORRECT_TOKEN_PROVIDED_ExecuteFastbootRebootCommand"); break;

@@ -529,8 +529,8 @@ namespace SwDownload
             
             for (ii = 0; ii < MAX_EMMC_USER_PARTITION_ENTRY; ii++)
             {
-               metaBuildSearchFileList.pUserPartitionFileList.swdl_eMMC_userpartitionentry[0].sRawProgramFileName = "";
-               metaBuildSearchFileList.pUserPartitionFileList.swdl_eMMC_userpartitionentry[0].sPatchFileName = "";
+               metaBuildSearchFileList.pUserPartitionFileList.swdl_eMMC_userpartitionentry[ii].sRawProgramFileName = "";
+               metaBuildSearchFileList.pUserPartitionFileList.swdl_eMMC_userpartitionentry[ii].sPatchFileName = "";
                metaBuildSearchFileList.pSearchFileList.swdl_searchfileentry[ii].sSearchFileName = "";
             }
             ii = 0;

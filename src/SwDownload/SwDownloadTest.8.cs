@@ -607,8 +607,8 @@ namespace SwDownload
         }
 
         /// <summary>
-        /// Appends each non-empty standard-error line to fastbootOutput with no separator between
-        /// lines. An empty or null line sets m_ADBEvent instead, which ends the response wait in
+        /// Appends each non-empty standard-error line to fastbootOutput, each followed by its line
+        /// break. An empty or null line sets m_ADBEvent instead, which ends the response wait in
         /// ExecuteCommand_Asynch.
         /// </summary>
         private void process_ErrorDataReceived(object sender, DataReceivedEventArgs e)
@@ -616,7 +616,7 @@ namespace SwDownload
             if (!string.IsNullOrEmpty(e.Data))
             {
                 UpdateDebugWindow(e.Data);
-                fastbootOutput += e.Data;
+                fastbootOutput += e.Data + Environment.NewLine;
             }
             else
             {

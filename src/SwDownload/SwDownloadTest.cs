@@ -11,36 +11,11 @@ namespace SwDownload
     public partial class SwDownloadTest
     {
         #region Membervariables
-        private QC.QMSLPhone.Phone phone;
         /// <summary>
         /// Static, so one start time is shared by every instance of this test class in the process;
         /// any instance that sets it changes it for all.
         /// </summary>
         static DateTime startTime;
-        private String errorInfo;
-
-        private String swDirectoryName;
-        private SelectOption calculateThroughput;
-        private double swDownloadThroughput;
-        private double swDownloadTestTime;
-        private string sSwDownloadErrorInfo;
-        private string sCallBackInfo;
-        private int iQMSLErrorCode;
-        private string sPartitionFileName;
-        private string sCefsModemFileName;
-        private SelectOption bUseDirectoryPathFromQMSCT;
-        private string sDeviceBootLoader_FileName;
-        private string sQFailSafeBootLoader_FileName;
-        private string sOSBootLoader_FileName;
-        private string sModem_FileName;
-        private string sApps_FileName;
-        private string sAppsBootLoader_FileName;
-        private string sWinMobile_FileName;
-        private string sDSP1FileName;
-        private string sDSP2FileName;
-        private string sMBR_FileName;
-        private string sADSP_FileName;
-        private SelectOption bUseEmergDL;
         private SelectOption bOverridePrtnTable;
         private SelectOption bUseTrustedMode;
         private string sSPC;

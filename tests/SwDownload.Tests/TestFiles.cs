@@ -1,0 +1,53 @@
+using System;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+// The phone stand-in and the global variables are one per process, so the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace SwDownload.Tests
+{
+    /// <summary>
+    /// Folders and files the tests make for the jobs to work on.
+    /// </summary>
+    static class TestFiles
+    {
+        public static string NewFolder()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "swdl_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        public static string Write(string folder, string name, string text)
+        {
+            string path = Path.Combine(folder, name);
+            File.WriteAllText(path, text);
+            return path;
+        }
+
+        public static string Write(string folder, string name, int size, byte seed)
+        {
+            string path = Path.Combine(folder, name);
+            File.WriteAllBytes(path, Enumerable.Range(0, size).Select(i => (byte)(i * 7 + seed)).ToArray());
+            return path;
+        }
+
+        /// <summary>
+        /// A rawprogram file with one program element per "file@sector" entry.
+        /// </summary>
+        public static string Rawprogram(string folder, string name, params string[] entries)
+        {
+            string programs = string.Concat(entries.Select(e => string.Format(
+                "<program SECTOR_SIZE_IN_BYTES=\"512\" filename=\"{0}\" label=\"{0}\" num_partition_sectors=\"64\" physical_partition_number=\"0\" start_sector=\"{1}\"/>\n",
+                e.Split('@')[0], e.Split('@')[1])));
+            return Write(folder, name, "<?xml version=\"1.0\" ?>\n<data>\n" + programs + "</data>\n");
+        }
+
+        public static void UseBuildFolder(string folder)
+        {
+            QC.QTMDotNetKernelInterface.GlobalVariable.SetGlobalVariable("BINARY_IMAGE_FOLDER_PATH", folder);
+        }
+    }
+}
