@@ -1,6 +1,9 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using QC.QTMDotNetKernelInterface;
 using Xunit;
 
 // The phone stand-in and the global variables are one per process, so the tests run one at a time.
@@ -47,7 +50,46 @@ namespace SwDownload.Tests
 
         public static void UseBuildFolder(string folder)
         {
-            QC.QTMDotNetKernelInterface.GlobalVariable.SetGlobalVariable("BINARY_IMAGE_FOLDER_PATH", folder);
+            GlobalVariable.SetGlobalVariable("BINARY_IMAGE_FOLDER_PATH", folder);
+        }
+
+        /// <summary>
+        /// A test-class instance with its input parameters at their defaults, as the host creates it.
+        /// </summary>
+        public static T HostInstance<T>() where T : new()
+        {
+            T instance = new T();
+            foreach (PropertyInfo property in typeof(T).GetProperties())
+            {
+                QTMParameterAttribute parameter = (QTMParameterAttribute)Attribute.GetCustomAttribute(property, typeof(QTMParameterAttribute));
+                if (parameter != null && property.CanWrite && !string.IsNullOrEmpty(parameter.DefaultValue)
+                    && parameter.IOType != ParameterIOType.Out && parameter.IOType != ParameterIOType.Output)
+                {
+                    Type type = property.PropertyType;
+                    property.SetValue(instance, type.IsEnum ? Enum.Parse(type, parameter.DefaultValue)
+                        : Convert.ChangeType(parameter.DefaultValue, type, CultureInfo.InvariantCulture), null);
+                }
+            }
+            return instance;
+        }
+
+        /// <summary>
+        /// What the action writes to the debug window and the callbacks (standard output).
+        /// </summary>
+        public static string Output(Action action)
+        {
+            TextWriter console = Console.Out;
+            StringWriter output = new StringWriter();
+            Console.SetOut(output);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            return output.ToString();
         }
     }
 }
