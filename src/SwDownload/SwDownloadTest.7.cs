@@ -839,6 +839,7 @@ namespace SwDownload
                     UpdateDebugWindow("Executing the command " + entireCommand);
                     
                     string fastbootResponse;
+                    fastbootOutput = "";
                     fastbootResponse = ExecuteCommand_Asynch(entireCommand, timeoutForProcessCompletion, timeoutForCommandResponse);
 
                     // Success is judged only by matching the response against
