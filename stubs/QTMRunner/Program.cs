@@ -127,17 +127,17 @@ namespace QTMRunner
 
             ParameterInfo[] parameters = method.GetParameters();
             object[] values = new object[parameters.Length];
-            for (int i = 0; i < parameters.Length; i++)
-                values[i] = ArgumentValue(method, parameters[i], step.Arguments);
-
             object result;
             try
             {
+                for (int i = 0; i < parameters.Length; i++)
+                    values[i] = ArgumentValue(method, parameters[i], step.Arguments);
                 result = method.Invoke(instance, values);
             }
-            catch (TargetInvocationException e)
+            catch (Exception e)
             {
-                Console.WriteLine(step.Test + " threw " + e.InnerException.GetType().Name + ": " + e.InnerException.Message);
+                Exception thrown = e is TargetInvocationException ? e.InnerException : e;
+                Console.WriteLine(step.Test + " threw " + thrown.GetType().Name + ": " + thrown.Message);
                 return false;
             }
 
