@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Linq;
 using QC.QTMDotNetKernelInterface;
@@ -9,21 +8,12 @@ namespace SwDownload.Tests
     /// <summary>
     /// Jobs 3, 6, 9, 10, 12, 13, 17 and 18: files sent to and read from the stand-in phone.
     /// </summary>
-    public class PhoneImageTests : IDisposable
+    public class PhoneImageTests : PhoneTests
     {
-        readonly SwDownloadTest test = TestFiles.HostInstance<SwDownloadTest>();
-        readonly string folder = TestFiles.NewFolder();
-
         public PhoneImageTests()
         {
-            TestFiles.UseBuildFolder(folder);
             test.SwDirectoryName = folder;
             Assert.True(test.ConnectToPhone_Simple());
-        }
-
-        public void Dispose()
-        {
-            test.DisconnectFromAllServers();
         }
 
         byte[] Backup(string startSector, uint sectors)

@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using QC.QTMDotNetKernelInterface;
 using Xunit;
@@ -8,21 +7,8 @@ namespace SwDownload.Tests
     /// <summary>
     /// Jobs 1, 2, 4, 5, 11 (settings and SPC) and 15 on the stand-in phone, which sits on port 1.
     /// </summary>
-    public class PhoneSessionTests : IDisposable
+    public class PhoneSessionTests : PhoneTests
     {
-        readonly SwDownloadTest test = TestFiles.HostInstance<SwDownloadTest>();
-        readonly string folder = TestFiles.NewFolder();
-
-        public PhoneSessionTests()
-        {
-            TestFiles.UseBuildFolder(folder);
-        }
-
-        public void Dispose()
-        {
-            test.DisconnectFromAllServers();
-        }
-
         [Fact]
         public void ConnectFindsThePhonePortAndDisconnects()
         {

@@ -92,4 +92,24 @@ namespace SwDownload.Tests
             return output.ToString();
         }
     }
+
+    /// <summary>
+    /// One SwDownloadTest as the host creates it, on a new build folder; the phone is left
+    /// disconnected.
+    /// </summary>
+    public abstract class PhoneTests : IDisposable
+    {
+        protected readonly SwDownloadTest test = TestFiles.HostInstance<SwDownloadTest>();
+        protected readonly string folder = TestFiles.NewFolder();
+
+        protected PhoneTests()
+        {
+            TestFiles.UseBuildFolder(folder);
+        }
+
+        public void Dispose()
+        {
+            test.DisconnectFromAllServers();
+        }
+    }
 }
