@@ -1059,10 +1059,7 @@ namespace SwDownload
 
                             if (Filedictionary.ContainsKey(words[0]))
                             {
-                                // ContainsValue searches every stored timestamp, not just the one
-                                // for words[0]. A changed file therefore still passes if any other
-                                // file has the same timestamp text.
-                                if (Filedictionary.ContainsValue(words[1]))
+                                if (words[1].Equals(Filedictionary[words[0]]))
                                 {
                                     UpdateDebugWindow("Timestamp of " + words[0] + " has not changed\n");
                                 }

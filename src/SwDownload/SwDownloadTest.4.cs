@@ -83,18 +83,16 @@ namespace SwDownload
                 if (SkipGoToDownload == true)
                     bSkipGoToDownload_ = 1;
 
-                // This overload takes its file names from instance fields, not from the string
-                // parameters of this method, which are never read; null stands for each image that
-                // is not part of an SB1 boot loader upload.
+                // null stands for each image that is not part of an SB1 boot loader upload.
                 phone.QPHONEMS_UploadSB1MultiImage(                                            
                                             swDirectoryName,
-                                            this.sARMPRGFileName,
-                                            this.sPartitionFileName,
+                                            ARMPRGFileName,
+                                            PartitionFileName,
                                             null,
-                                            this.sQCSecBootLoader_FileName,
-                                            this.sQCSecBootLoaderHeader_FileName,
-                                            this.sOEMSecBootLoader_FileName,
-                                            this.sOEMSecBootLoaderHeader_FileName,
+                                            QCSecBootLoader_FileName,
+                                            QCSecBootLoaderHeader_FileName,
+                                            OEMSecBootLoader_FileName,
+                                            OEMSecBootLoaderHeader_FileName,
                                             null,
                                             null,
                                             null,
@@ -121,7 +119,7 @@ namespace SwDownload
                     SwDownloadErrorInfo           = strErrorInfo;
                     QMSLErrorCode                 = (int)iError;
                     
-                    if (this.calculateThroughput == SelectOption.Yes)
+                    if (this.calculateThroughput == SelectOption.Yes && totalFilesSizeBytes > 0 && totalTimeSpentInMilliSecs > 0)
                     {
                         // 1024 bytes make one KB here, not 1000.
                         const double SIZEINBYTES_TO_KBYTES = 1024;
@@ -197,11 +195,9 @@ namespace SwDownload
                 ClearCallBackLog();
                 string strErrorInfo             = "";
                 UInt32 iError                   = 0;
-                // These fields are multiplied in place, so every run of a test scales the stored
-                // value again: 5 seconds becomes 5000 ms on the first run and 5000000 on the
-                // second, unless the field is reset between runs.
-                iSleepTimeToDOWNLOADmode        = iSleepTimeToDOWNLOADmode * 1000;
-                iSleepTimeToGOcommand           = iSleepTimeToGOcommand * 1000;                
+                // change to milliseconds; the fields keep what the host set
+                int sleepTimeToDOWNLOADmode     = iSleepTimeToDOWNLOADmode * 1000;
+                int sleepTimeToGOcommand        = iSleepTimeToGOcommand * 1000;                
 
                 // Empty names become null, so the library sees an absent image rather than a path
                 // made of the directory name alone.
@@ -321,8 +317,8 @@ namespace SwDownload
                                             (byte)bOverridePrtnTable,
                                             (byte)bUseTrustedMode,
                                             (byte)bSkipGoToDownload,
-                                            this.iSleepTimeToDOWNLOADmode,
-                                            this.iSleepTimeToGOcommand,
+                                            sleepTimeToDOWNLOADmode,
+                                            sleepTimeToGOcommand,
 
                                             ref iError);
 
@@ -332,7 +328,7 @@ namespace SwDownload
                     SwDownloadErrorInfo           = strErrorInfo;
                     QMSLErrorCode                 = (int)iError;
                     
-                    if (this.calculateThroughput == SelectOption.Yes)
+                    if (this.calculateThroughput == SelectOption.Yes && totalFilesSizeBytes > 0 && totalTimeSpentInMilliSecs > 0)
                     {
                         const double SIZEINBYTES_TO_KBYTES = 1024;
                         const double TIMEINSECS_TO_MSECS = 1000.00;
@@ -405,11 +401,9 @@ namespace SwDownload
                 ClearCallBackLog();
                 string strErrorInfo             = "";
                 UInt32 iError                   = 0;
-                // Same in-place scaling as the other tests; the field is shared with SB1MultiImage
-                // and SwitchToDownloadMode, so running them one after another compounds the factor
-                // of 1000.
-                iSleepTimeToDOWNLOADmode        = iSleepTimeToDOWNLOADmode * 1000;
-                iSleepTimeToGOcommand           = iSleepTimeToGOcommand * 1000;
+                // change to milliseconds; the fields keep what the host set
+                int sleepTimeToDOWNLOADmode     = iSleepTimeToDOWNLOADmode * 1000;
+                int sleepTimeToGOcommand        = iSleepTimeToGOcommand * 1000;
 
                 // Unlike the SB1 path, empty file names are not turned into null before this call.
                 phone.QPHONEMS_UploadSB2MultiImage(
@@ -436,8 +430,8 @@ namespace SwDownload
                                             (byte)bOverridePrtnTable,
                                             (byte)bUseTrustedMode,
                                             (byte)bSkipGoToDownload,
-                                            this.iSleepTimeToDOWNLOADmode,
-                                            this.iSleepTimeToGOcommand,
+                                            sleepTimeToDOWNLOADmode,
+                                            sleepTimeToGOcommand,
 
                                             ref iError);
 
@@ -448,8 +442,7 @@ namespace SwDownload
                     QMSLErrorCode                 = (int)iError;
                     
                     // The extra checks prevent a division by zero when the library reported no
-                    // bytes or no time; the SB1 tests lack them, so a zero time there gives
-                    // Infinity or NaN.
+                    // bytes or no time.
                     if (this.calculateThroughput == SelectOption.Yes && totalFilesSizeBytes > 0 && totalTimeSpentInMilliSecs > 0)
                     {
                         const double SIZEINBYTES_TO_KBYTES = 1024;
@@ -514,11 +507,11 @@ namespace SwDownload
 
             // Done before the try, so an overflow here in a checked context would not be caught by
             // this method's handler.
-            iSleepTimeToDOWNLOADmode = iSleepTimeToDOWNLOADmode * 1000;
+            int sleepTimeToDOWNLOADmode = iSleepTimeToDOWNLOADmode * 1000;
 
             try
             {
-                phone.QPHONEMS_SwitchToDownloadMode(iSleepTimeToDOWNLOADmode, ref iError);
+                phone.QPHONEMS_SwitchToDownloadMode(sleepTimeToDOWNLOADmode, ref iError);
 
                 if (iError == 0)
                 {
@@ -568,13 +561,13 @@ namespace SwDownload
             string strErrorInfo = "";
             uint iError = 0;
 
-            iSleepTimeToDOWNLOADmode = iSleepTimeToDOWNLOADmode * 1000;
+            int sleepTimeToDOWNLOADmode = iSleepTimeToDOWNLOADmode * 1000;
 
             try
             {
                 // withNopValidation is passed straight on and decides whether a NOP check runs
                 // after the switch.
-                phone.QPHONEMS_SwitchToDownloadMode_OptionalValidation(iSleepTimeToDOWNLOADmode, withNopValidation, ref iError);
+                phone.QPHONEMS_SwitchToDownloadMode_OptionalValidation(sleepTimeToDOWNLOADmode, withNopValidation, ref iError);
 
                 if (iError == 0)
                 {

@@ -527,11 +527,11 @@ namespace SwDownload
 
                 // These settings are multiplied by 1000 before the call, which turns seconds into
                 // milliseconds.
-                iSleepTimeToDOWNLOADmode = iSleepTimeToDOWNLOADmode * 1000;
-                iSleepTimeToGOcommand = iSleepTimeToGOcommand * 1000;
+                int sleepTimeToDOWNLOADmode = iSleepTimeToDOWNLOADmode * 1000;
+                int sleepTimeToGOcommand = iSleepTimeToGOcommand * 1000;
 
                 //download to the phone
-                phone.QPHONEMS_UploadEmmcUserParitionImage(this.sARMPRGFileName, sEmmcUserPartitionImage, (byte)bUseTrustedMode, (byte)bSkipGoToDownload, iSleepTimeToDOWNLOADmode, iSleepTimeToGOcommand, ref err);
+                phone.QPHONEMS_UploadEmmcUserParitionImage(this.sARMPRGFileName, sEmmcUserPartitionImage, (byte)bUseTrustedMode, (byte)bSkipGoToDownload, sleepTimeToDOWNLOADmode, sleepTimeToGOcommand, ref err);
                 // A non-zero error code does not throw. The method reads the detailed error text
                 // and falls through to return false.
                 if (err == 0)
@@ -633,12 +633,12 @@ namespace SwDownload
                 string errStr = "";
                 uint err = 0;
 
-                iSleepTimeToDOWNLOADmode = iSleepTimeToDOWNLOADmode * 1000;
-                iSleepTimeToGOcommand = iSleepTimeToGOcommand * 1000;
+                int sleepTimeToDOWNLOADmode = iSleepTimeToDOWNLOADmode * 1000;
+                int sleepTimeToGOcommand = iSleepTimeToGOcommand * 1000;
 
                 //download to the phone
 
-                phone.QPHONEMS_UploadNORImage(sARMPRGFileName, sMBNFileName, (byte)SkipGoToDownload, (byte)bDownloadReset, iSleepTimeToDOWNLOADmode, iSleepTimeToGOcommand, ref err);
+                phone.QPHONEMS_UploadNORImage(sARMPRGFileName, sMBNFileName, (byte)SkipGoToDownload, (byte)bDownloadReset, sleepTimeToDOWNLOADmode, sleepTimeToGOcommand, ref err);
 
                 if (err == 0)
                 {
@@ -776,12 +776,12 @@ namespace SwDownload
                 string errStr = "";
                 uint err = 0;
 
-                iSleepTimeToDOWNLOADmode = iSleepTimeToDOWNLOADmode * 1000;
-                iSleepTimeToGOcommand = iSleepTimeToGOcommand * 1000;
+                int sleepTimeToDOWNLOADmode = iSleepTimeToDOWNLOADmode * 1000;
+                int sleepTimeToGOcommand = iSleepTimeToGOcommand * 1000;
 
                 //download to the phone
                 
-                phone.QPHONEMS_UploadEmmcUserParitionImageWithCDT(sARMPRGFileName, rawProgramFileName, patchFileName, eMMCPartitionImageFileName, (byte)bUseTrustedMode, iSleepTimeToDOWNLOADmode, iSleepTimeToGOcommand, ref err);
+                phone.QPHONEMS_UploadEmmcUserParitionImageWithCDT(sARMPRGFileName, rawProgramFileName, patchFileName, eMMCPartitionImageFileName, (byte)bUseTrustedMode, sleepTimeToDOWNLOADmode, sleepTimeToGOcommand, ref err);
 
                 if (err == 0)
                 {

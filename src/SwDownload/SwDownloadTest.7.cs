@@ -61,7 +61,7 @@ namespace SwDownload
                     {
                         fileName = fileName.Insert(fileName.IndexOf('.'), dutIndex.ToString());
                         qcnFile = Path.Combine(dirName, fileName);
-                        UpdateDebugWindow("Failed to find the the Panel (DUT_INDEX): " + qcnFile);
+                        UpdateDebugWindow("Added the Panel (DUT_INDEX): " + qcnFile);
                     }
                     else
                         UpdateDebugWindow("Failed to find the the Panel (DUT_INDEX)");
@@ -213,7 +213,7 @@ namespace SwDownload
         }
 
         /// <summary>
-        /// Backs up NV items from the phone into a QCN file whose name may carry panel, port and SN
+        /// Backs up NV items from the phone into a QCN file whose name may carry port, panel and SN
         /// tags. SwDownloadErrCode is not reset here.
         /// </summary>
         [QTMTest(Description = "Test expects a non QPST connection.")]
@@ -238,9 +238,16 @@ namespace SwDownload
                     return false;
                 }
 
-                // Here the panel tag goes in before the port tag, then SN, so panel 2, port 5 and
-                // SN ABC turn "backup.qcn" into "backup25ABC.qcn". The upload step finds this file
-                // only under the name that step builds.
+                // Port, panel and SN tags are applied in the order the upload step uses, so port
+                // 5, panel 2 and SN ABC turn "backup.qcn" into "backup52ABC.qcn".
+                if (addPortNumToFile == SelectOption.Yes)
+                {
+                    string dirName = Path.GetDirectoryName(targetFileLocation);
+                    string fileName = Path.GetFileName(targetFileLocation);
+                    fileName = fileName.Insert(fileName.IndexOf('.'), iPortNumber.ToString());
+                    targetFileLocation = Path.Combine(dirName, fileName);
+                }
+
                 if (addPanelNumber == SelectOption.Yes)
                 {
                     string dirName = Path.GetDirectoryName(targetFileLocation);
@@ -252,18 +259,10 @@ namespace SwDownload
                     {
                         fileName = fileName.Insert(fileName.IndexOf('.'), dutIndex.ToString());
                         targetFileLocation = Path.Combine(dirName, fileName);
-                        UpdateDebugWindow("Failed to find the the Panel (DUT_INDEX): " + targetFileLocation);
+                        UpdateDebugWindow("Added the Panel (DUT_INDEX): " + targetFileLocation);
                     }
                     else
                         UpdateDebugWindow("Failed to find the the Panel (DUT_INDEX)");
-                }
-
-                if (addPortNumToFile == SelectOption.Yes)
-                {
-                    string dirName = Path.GetDirectoryName(targetFileLocation);
-                    string fileName = Path.GetFileName(targetFileLocation);
-                    fileName = fileName.Insert(fileName.IndexOf('.'), iPortNumber.ToString());
-                    targetFileLocation = Path.Combine(dirName, fileName);
                 }
 
                 if (addSnToFile == SelectOption.Yes)
@@ -605,11 +604,9 @@ namespace SwDownload
             ClearCallBackLog();
             try
             {
-                // The callback log is captured before the request and again after a failure, so
-                // sCallBackInfo holds the later state when the request fails. SwDownloadErrCode is
-                // not reset here.
-                RecordCallBacks(out sCallBackInfo);
+                // SwDownloadErrCode is not reset here.
                 phone.QPHONEMS_DLoadVersionReq(2000);
+                RecordCallBacks(out sCallBackInfo);
                 UpdateDebugWindow("The device has retrieved the version successfully ");
                 return true;
             }

@@ -793,10 +793,11 @@ namespace SwDownload
             }
             catch (Exception theException)
             {
-                // A panel that is not a number sets 1164, yet the method still returns true.
+                // A panel that is not a number sets 1164.
                 SwDownloadErrCode = 1164;
                 Verify_Error_Type(selectADBDevice);
                 UpdateDebugWindow(theException.Message);
+                return false;
             }
             return true;
         }
@@ -870,9 +871,8 @@ namespace SwDownload
                     try
                     {
 
-                        // OpenOrCreate does not truncate. The status is written from the start of
-                        // the file, and any longer earlier content remains after it.
-                        FileStream fStream = System.IO.File.Open(fileUnique, System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.Write, System.IO.FileShare.None);
+                        // Create replaces any earlier content with the status.
+                        FileStream fStream = System.IO.File.Open(fileUnique, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.None);
                         StreamWriter swrite = new StreamWriter(fStream);
                         swrite.WriteLine(status);
                         swrite.Flush();

@@ -295,13 +295,13 @@ namespace QC.QMSLPhone
 
         public void QPHONEMS_SwitchToDownloadMode(int sleepTimeToDownloadMode, ref uint error)
         {
-            Log();
+            LogWaits(sleepTimeToDownloadMode, 0);
             error = Attempt(() => downloadMode = true);
         }
 
         public void QPHONEMS_SwitchToDownloadMode_OptionalValidation(int sleepTimeToDownloadMode, bool withNopValidation, ref uint error)
         {
-            Log();
+            LogWaits(sleepTimeToDownloadMode, 0);
             error = Attempt(() => downloadMode = true);
         }
 
@@ -384,7 +384,7 @@ namespace QC.QMSLPhone
             string winMobile, string dsp1, string mbr, string adsp, string cefsModem,
             byte overridePartitionTable, byte useTrustedMode, byte skipGoToDownload, int sleepTimeToDownloadMode, int sleepTimeToGoCommand, ref uint error)
         {
-            Log();
+            LogWaits(sleepTimeToDownloadMode, sleepTimeToGoCommand);
             error = Attempt(() => SendFiles(directory, armPrg, partitionFile, primaryBootLoader, qcSecBootLoader, qcSecBootLoaderHeader,
                 oemSecBootLoader, oemSecBootLoaderHeader, modem, modemHeader, apps, appsHeader, appsBootLoader, appsBootLoaderHeader,
                 winMobile, dsp1, mbr, adsp, cefsModem));
@@ -395,7 +395,7 @@ namespace QC.QMSLPhone
             string dsp1, string dsp2, string mbr, string adsp, string trustZone, string rofs1, string rofs2, string rofs3, string cefsModem,
             byte overridePartitionTable, byte useTrustedMode, byte skipGoToDownload, int sleepTimeToDownloadMode, int sleepTimeToGoCommand, ref uint error)
         {
-            Log();
+            LogWaits(sleepTimeToDownloadMode, sleepTimeToGoCommand);
             error = Attempt(() => SendFiles(directory, armPrg, partitionFile, deviceBootLoader, failSafeBootLoader, osBootLoader,
                 modem, apps, appsBootLoader, winMobile, dsp1, dsp2, mbr, adsp, trustZone, rofs1, rofs2, rofs3, cefsModem));
         }
@@ -410,21 +410,21 @@ namespace QC.QMSLPhone
         public void QPHONEMS_UploadEmmcUserParitionImage(string armPrg, string partitionImage, byte useTrustedMode, byte skipGoToDownload,
             int sleepTimeToDownloadMode, int sleepTimeToGoCommand, ref uint error)
         {
-            Log();
+            LogWaits(sleepTimeToDownloadMode, sleepTimeToGoCommand);
             error = Attempt(() => SendFiles("", armPrg, partitionImage));
         }
 
         public void QPHONEMS_UploadNORImage(string armPrg, string norImage, byte skipGoToDownload, byte downloadReset,
             int sleepTimeToDownloadMode, int sleepTimeToGoCommand, ref uint error)
         {
-            Log();
+            LogWaits(sleepTimeToDownloadMode, sleepTimeToGoCommand);
             error = Attempt(() => SendFiles("", armPrg, norImage));
         }
 
         public void QPHONEMS_UploadEmmcUserParitionImageWithCDT(string armPrg, string rawProgramFile, string patchFile, string partitionImage,
             byte useTrustedMode, int sleepTimeToDownloadMode, int sleepTimeToGoCommand, ref uint error)
         {
-            Log();
+            LogWaits(sleepTimeToDownloadMode, sleepTimeToGoCommand);
             error = Attempt(() => SendFiles("", armPrg, rawProgramFile, patchFile, partitionImage));
         }
 
@@ -799,6 +799,14 @@ namespace QC.QMSLPhone
             {
                 File.AppendAllText(logFile, call + Environment.NewLine);
             }
+        }
+
+        /// <summary>
+        /// Log line of a call that is given its waits, in milliseconds.
+        /// </summary>
+        private void LogWaits(int sleepTimeToDownloadMode, int sleepTimeToGoCommand, [CallerMemberName] string call = "")
+        {
+            Log(call + " sleepTimeToDownloadMode=" + sleepTimeToDownloadMode + " sleepTimeToGoCommand=" + sleepTimeToGoCommand);
         }
 
         /// <summary>

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using QC.QTMDotNetKernelInterface;
@@ -46,6 +47,50 @@ namespace SwDownload.Tests
             Assert.False(test.QPHONEMS_UploadSB2MultiImage());
             Assert.Equal(1, test.QMSLErrorCode);
             Assert.Contains("osbl.mbn", test.SwDownloadErrorInfo);
+        }
+
+        [Fact]
+        public void SB1BootLoaderSendsTheFilesItIsGiven()
+        {
+            string armprg = TestFiles.Write(folder, "prog.mbn", 2048, 1);
+            TestFiles.Write(folder, "part.mbn", 512, 2);
+
+            string output = TestFiles.Output(() => Assert.True(test.QPHONEMS_UploadSB1BootLoader("prog.mbn", "part.mbn", "", "", "", "", true, true, false, 0, 0)));
+            Assert.Contains("Downloaded " + armprg, output);
+            Assert.False(test.QPHONEMS_UploadSB1BootLoader("prog.mbn", "", "qcsbl.mbn", "", "", "", true, true, false, 0, 0));
+            Assert.Contains("qcsbl.mbn", test.SwDownloadErrorInfo);
+        }
+
+        [Fact]
+        public void SB1ThroughputIsLeftAtZeroWhenNoTimeWasReported()
+        {
+            test.CalculateThroughput = SwDownloadTest.SelectOption.Yes;
+            Assert.True(test.QPHONEMS_UploadSB1BootLoader("", "", "", "", "", "", true, true, false, 0, 0));
+            Assert.Equal(0, test.SwDownloadThroughput);
+        }
+
+        [Fact]
+        public void SleepTimesReachThePhoneInMillisecondsOnEveryRun()
+        {
+            foreach (string name in new[] { "prog.mbn", "sbl1.mbn", "nor.mbn", "cdt.bin", "rawprogram0.xml", "patch0.xml" })
+                TestFiles.Write(folder, name, 512, 3);
+            test.ARMPRGFileName = "prog.mbn";
+            Assert.True(test.QPHONE_StartLog(true, folder, "qmsl.txt"));
+
+            test.QPHONEMS_SwitchToDownloadMode();
+            test.QPHONEMS_SwitchToDownloadMode_NopValidationOptional(false);
+            test.QPHONEMS_UploadSB1MultiImage();
+            test.QPHONEMS_UploadSB2MultiImage();
+            test.QPHONEMS_UploadEmmcUserParitionImage("sbl1.mbn");
+            test.QPHONEMS_UploadNORImage("prog.mbn", "nor.mbn", SwDownloadTest.SelectOption.No, SwDownloadTest.SelectOption.No);
+            test.QPHONEMS_UploadEmmcUserParitionImageWithCDT("prog.mbn", "rawprogram0.xml", "patch0.xml", "cdt.bin", SwDownloadTest.SelectOption.No);
+            test.QPHONEMS_SwitchToDownloadMode();
+            Assert.True(test.QPHONE_StartLog(false, "", ""));
+
+            // The host's defaults: 5 s to download mode, 3 s to the go command.
+            string[] waits = File.ReadAllLines(Path.Combine(folder, "qmsl.txt")).Where(line => line.Contains("sleepTime")).ToArray();
+            Assert.Equal(8, waits.Length);
+            Assert.All(waits, line => Assert.Matches("sleepTimeToDownloadMode=5000 sleepTimeToGoCommand=(0|3000)$", line));
         }
 
         [Fact]
@@ -166,6 +211,20 @@ namespace SwDownload.Tests
         }
 
         [Fact]
+        public void QcnBackupTaggedWithPortAndPanelIsFoundByTheRestore()
+        {
+            GlobalVariable.SetGlobalVariable("DUT_INDEX", "2");
+            int result;
+            string text, log;
+
+            string output = TestFiles.Output(() => Assert.True(test.QPHONEMS_BackupNVFromMobileToQCN(Path.Combine(folder, "tagged.qcn"), false,
+                SwDownloadTest.SelectOption.Yes, SwDownloadTest.SelectOption.No, SwDownloadTest.SelectOption.No, SwDownloadTest.SelectOption.Yes, out result, out text, out log)));
+            Assert.Contains("Added the Panel (DUT_INDEX): " + Path.Combine(folder, "tagged12.qcn"), output);
+            Assert.True(test.QPHONEMS_UploadQcnFileToPhone(Path.Combine(folder, "tagged.qcn"), false,
+                SwDownloadTest.SelectOption.Yes, SwDownloadTest.SelectOption.No, SwDownloadTest.SelectOption.No, SwDownloadTest.SelectOption.Yes, out result, out text, out log));
+        }
+
+        [Fact]
         public void QpstDownloadsKeepTheEfsImageAndReadTheVersion()
         {
             byte[] modem = File.ReadAllBytes(TestFiles.Write(folder, "cefs_modem.mbn", 3000, 4));
@@ -224,6 +283,18 @@ namespace SwDownload.Tests
             File.Delete(Path.Combine(folder, "patch0.xml"));
             Assert.False(test.ValidateImageTimeStamps(folder));
             Assert.False(test.QPHONEMS_BreakDownFFUToRawProgram("missing.ffu"));
+        }
+
+        [Fact]
+        public void ChangedImageIsFoundWhileAnotherKeepsItsOldTimeStamp()
+        {
+            DateTime stamp = new DateTime(2026, 1, 5, 10, 0, 0);
+            File.SetLastWriteTime(TestFiles.Write(folder, "a.bin", 10, 1), stamp);
+            File.SetLastWriteTime(TestFiles.Write(folder, "b.bin", 10, 2), stamp);
+            Assert.True(test.ValidateImageTimeStamps(folder));
+
+            File.SetLastWriteTime(Path.Combine(folder, "a.bin"), stamp.AddHours(1));
+            Assert.False(test.ValidateImageTimeStamps(folder));
         }
     }
 }

@@ -100,7 +100,6 @@ namespace SwDownload.Tests
             Assert.Equal("In e Download Mode", mode);
             Assert.True(test.QPHONEMS_DLoad_SendNop(100));
             Assert.True(test.QPHONEMS_DLoad_SendNop_WithRetries(100, 2, 0));
-            Assert.Contains("[CallBack] DLoad version", TestFiles.Output(() => Assert.True(test.QPHONEMS_DloadVersionReq())));
             Assert.True(test.QPHONEMS_SetupStrmDlRetries(1, 2, 3, 4));
             Assert.True(test.QPHONEMS_SetFactoryToken("FACTORY"));
             Assert.True(test.QPHONEMS_EraseEMMC(100, 0, 8));
@@ -114,6 +113,15 @@ namespace SwDownload.Tests
             Assert.True(test.CheckDeviceStatus(100, out mode));
             Assert.True(test.Reset(0));
             Assert.False(test.CheckDeviceStatus(100, out mode));
+        }
+
+        [Fact]
+        public void DloadVersionReqKeepsTheCallbacksOfTheRequest()
+        {
+            Assert.True(test.ConnectToPhone_Simple());
+            Assert.True(test.QPHONEMS_SwitchToDownloadMode());
+            Assert.Contains("[CallBack] DLoad version", TestFiles.Output(() => Assert.True(test.QPHONEMS_DloadVersionReq())));
+            Assert.Contains("DLoad version", test.CallBackInfo);
         }
 
         [Fact]

@@ -35,7 +35,7 @@ namespace SwDownload.Tests
 
             Assert.False(test.DelayBasedOnPanel("0", 10));
             Assert.True(test.DelayBasedOnPanel("", 10));
-            Assert.True(test.DelayBasedOnPanel("x", 10));
+            Assert.False(test.DelayBasedOnPanel("x", 10));
             Assert.Equal(1164, test.SwDownloadErrCode);
 
             GlobalVariable.SetGlobalVariable("COMPORT_AT_START", "COM4");
@@ -60,6 +60,8 @@ namespace SwDownload.Tests
 
             Assert.True(test.UpdateTestRunProcess(Path.Combine(folder, "run_"), "RUN_SLOT", "PASSED"));
             Assert.Equal("PASSED", File.ReadAllLines(Path.Combine(folder, "run_7.txt"))[0]);
+            Assert.True(test.UpdateTestRunProcess(Path.Combine(folder, "run_"), "RUN_SLOT", "ok"));
+            Assert.Equal(new[] { "ok" }, File.ReadAllLines(Path.Combine(folder, "run_7.txt")));
         }
 
         [Fact]
