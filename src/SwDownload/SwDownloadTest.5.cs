@@ -938,7 +938,7 @@ namespace SwDownload
       [QTMTest(
          Description = "Test expects a non QPST connection.")]
       [QTMParameter(
-         ArgumentName = "DelayInSeconds",
+         ArgumentName = "DriverNumber",
          DefaultValue = "0",
          Description = "Set bootable driver")]
       public bool QPHONEMS_FireHoseSetBootableStorageDrive(string DriverNumber)

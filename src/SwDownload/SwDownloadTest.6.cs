@@ -752,7 +752,6 @@ namespace SwDownload
                 if (dir.Length == 0)
                 {
                     patchFileName = Path.Combine(sBuildDir, patchFileName);
-                    patchFileName = Path.Combine(sBuildDir, patchFileName);
 
                     if (!File.Exists(patchFileName))
                     {

@@ -823,7 +823,10 @@ namespace SwDownload
                     else if (flashCommandType.CompareTo("splash") == 0)
                         flashCommand = "flash splash";
                     else
+                    {
                         UpdateDebugWindow("Ignoring the Un-recognized file type " + filesToDownload[i]);
+                        continue;
+                    }
 
                     flashCommandFile = Path.Combine(apImageDirectory, filesToDownload[i]);
                     // The image path is quoted so spaces in it stay one argument.
@@ -983,7 +986,10 @@ namespace SwDownload
                     else if (flashCommandType.CompareTo("splash") == 0)
                         flashCommand = "flash splash";
                     else
+                    {
                         UpdateDebugWindow("Ignoring the Un-recognized file type " + filesToDownload[i]);
+                        continue;
+                    }
                     
                     flashCommandFile = Path.Combine(apImageDirectory, filesToDownload[i]);
                     string fastbootCommandFile = "\"" + flashCommandFile + "\"";

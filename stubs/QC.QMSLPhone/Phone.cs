@@ -334,7 +334,7 @@ namespace QC.QMSLPhone
             Enter();
             if (!action.Equals("reset", StringComparison.OrdinalIgnoreCase) && !action.Equals("off", StringComparison.OrdinalIgnoreCase))
             {
-                throw new Exception("Unknown power action: " + action);
+                throw Fail("Unknown power action: " + action);
             }
             downloadMode = false;
         }
@@ -470,7 +470,7 @@ namespace QC.QMSLPhone
             Enter();
             if (efsImage == null)
             {
-                throw new Exception("No EFS image on the phone");
+                throw Fail("No EFS image on the phone");
             }
             File.WriteAllBytes(hostFile, efsImage);
         }
@@ -671,7 +671,7 @@ namespace QC.QMSLPhone
             byte[] data;
             if (!nvItems.TryGetValue((int)item, out data))
             {
-                throw new Exception("NV item " + (int)item + " is not active");
+                throw Fail("NV item " + (int)item + " is not active");
             }
             Array.Copy(data, buffer, Math.Min(data.Length, Math.Min(length, buffer.Length)));
         }
@@ -758,7 +758,7 @@ namespace QC.QMSLPhone
             Enter();
             if (spc.Length != 6)
             {
-                throw new Exception("SPC must be 6 bytes");
+                throw Fail("SPC must be 6 bytes");
             }
             settings["SPC"] = spc;
         }
@@ -822,7 +822,7 @@ namespace QC.QMSLPhone
         {
             if (!connected)
             {
-                throw new Exception("Phone is not connected");
+                throw Fail("Phone is not connected");
             }
         }
 
@@ -830,7 +830,7 @@ namespace QC.QMSLPhone
         {
             if (!downloadMode)
             {
-                throw new Exception("Phone is not in download mode");
+                throw Fail("Phone is not in download mode");
             }
         }
 
@@ -854,32 +854,41 @@ namespace QC.QMSLPhone
             }
         }
 
+        /// <summary>
+        /// The exception of a failed call; its reason is kept as the last error text.
+        /// </summary>
+        private Exception Fail(string reason)
+        {
+            lastError = reason;
+            return new Exception(reason);
+        }
+
         private void Connect(uint port)
         {
             lastPort = port;
             if (port != PhonePort && port != uint.MaxValue)
             {
-                throw new Exception("no phone on COM" + port);
+                throw Fail("no phone on COM" + port);
             }
             connected = true;
         }
 
-        private static long Number(string text, string what)
+        private long Number(string text, string what)
         {
             long number;
             if (!long.TryParse(text, out number))
             {
-                throw new Exception(what + " is not a number: " + text);
+                throw Fail(what + " is not a number: " + text);
             }
             return number;
         }
 
-        private static string Existing(string directory, string fileName)
+        private string Existing(string directory, string fileName)
         {
             string path = Path.Combine(directory, fileName);
             if (!File.Exists(path))
             {
-                throw new Exception("file not found: " + path);
+                throw Fail("file not found: " + path);
             }
             return path;
         }
@@ -887,7 +896,7 @@ namespace QC.QMSLPhone
         /// <summary>
         /// The full paths of the non-empty names; the first one missing fails.
         /// </summary>
-        private static List<string> CheckFiles(string directory, params string[] fileNames)
+        private List<string> CheckFiles(string directory, params string[] fileNames)
         {
             return fileNames.Where(name => !String.IsNullOrEmpty(name)).Select(name => Existing(directory, name)).ToList();
         }
@@ -945,7 +954,7 @@ namespace QC.QMSLPhone
         /// A sector number, or NUM_DISK_SECTORS-n counted back from the end of storage in sectors of
         /// the given size; a trailing '.' is allowed.
         /// </summary>
-        private static long StartSector(string text, uint sectorSizeInBytes)
+        private long StartSector(string text, uint sectorSizeInBytes)
         {
             text = text.Trim().TrimEnd('.');
             if (text.StartsWith(NumDiskSectors))
@@ -1031,13 +1040,13 @@ namespace QC.QMSLPhone
                         : searchFiles.FirstOrDefault(file => String.Equals(Path.GetFileName(file), Path.GetFileName(fileName), StringComparison.OrdinalIgnoreCase));
                     if (path == null || !File.Exists(path))
                     {
-                        throw new Exception("file not found: " + (path ?? fileName));
+                        throw Fail("file not found: " + (path ?? fileName));
                     }
                     byte[] data = SendFile(path);
                     string digest;
                     if (readBackMode != 0 && digests.TryGetValue(fileName, out digest) && !String.Equals(digest, Sha256(data), StringComparison.OrdinalIgnoreCase))
                     {
-                        throw new Exception("Digest mismatch: " + fileName);
+                        throw Fail("Digest mismatch: " + fileName);
                     }
                     uint sectorSizeInBytes = (uint)Number(program.GetAttribute("SECTOR_SIZE_IN_BYTES"), "SECTOR_SIZE_IN_BYTES");
                     Transfer((uint)Number(program.GetAttribute("physical_partition_number"), "physical_partition_number"),

@@ -5,8 +5,8 @@
 //
 // mono QTMRunner.exe <TestClass> [Name=Value ...] <Test> [Name=Value ...] [<Test> [Name=Value ...] ...]
 //   GV:NAME=Value  sets a global variable before the next test
-//   Name=Value     sets the property Name before the next test, or else is an argument of the test
-//                  it follows
+//   Name=Value     after a test whose method has an argument Name, is that argument; otherwise sets
+//                  the property Name before the next test, or else is an argument of the test it follows
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -48,7 +48,24 @@ namespace QTMRunner
             bool allPassed = true;
             foreach (Step step in Parse(testClass, args.Skip(1)))
             {
-                foreach (KeyValuePair<string, string> setting in step.Settings)
+                if (!Apply(instance, step))
+                    allPassed = false;
+                else if (step.Test != null)
+                    allPassed &= Run(instance, step);
+            }
+            return allPassed ? 0 : 1;
+        }
+
+        /// <summary>
+        /// Sets the global variables and properties that come before the step's test; a value that
+        /// can't be converted is reported as an argument's is, and the test is not run.
+        /// </summary>
+        static bool Apply(object instance, Step step)
+        {
+            Type testClass = instance.GetType();
+            foreach (KeyValuePair<string, string> setting in step.Settings)
+            {
+                try
                 {
                     if (setting.Key.StartsWith("GV:"))
                         GlobalVariable.SetGlobalVariable(setting.Key.Substring(3), setting.Value);
@@ -57,10 +74,14 @@ namespace QTMRunner
                     else
                         SetProperty(instance, testClass.GetProperty(setting.Key), setting.Value);
                 }
-                if (step.Test != null)
-                    allPassed &= Run(instance, step);
+                catch (Exception e)
+                {
+                    Exception thrown = e is TargetInvocationException ? e.InnerException : e;
+                    Console.WriteLine((step.Test ?? setting.Key) + " threw " + thrown.GetType().Name + ": " + thrown.Message);
+                    return false;
+                }
             }
-            return allPassed ? 0 : 1;
+            return true;
         }
 
         /// <summary>
@@ -87,7 +108,9 @@ namespace QTMRunner
                 string name = word.Substring(0, equals);
                 string value = word.Substring(equals + 1);
                 PropertyInfo property = testClass.GetProperty(name);
-                if (name.StartsWith("GV:") || (property != null && property.CanWrite) || current == null)
+                MethodInfo method = current == null ? null : testClass.GetMethod(current.Test);
+                bool isArgument = method != null && method.GetParameters().Any(p => p.Name == name);
+                if (!isArgument && (name.StartsWith("GV:") || (property != null && property.CanWrite) || current == null))
                     next.Settings.Add(new KeyValuePair<string, string>(name, value));
                 else
                     current.Arguments[name] = value;

@@ -57,8 +57,25 @@ namespace SwDownload.Tests
             Assert.Equal(ReportedTime(log, "[Debug] "), time, 6);
             Assert.Equal(size / time, throughput, 6);
 
-            TestFiles.Write(images, "notes.txt", 16, 3);
-            Assert.False(test.UploadAPImageUsingFastBoot_Asynch(Serial, Bin, images, "boot.img,notes.txt", 30, 30, out time, out size, out throughput));
+            test.FastbootFlashRegular = "sending 'boot'";
+            Assert.False(test.UploadAPImageUsingFastBoot_Asynch(Serial, Bin, images, "boot.img,system.img", 30, 30, out time, out size, out throughput));
+        }
+
+        [Fact]
+        public void UnknownImageIsSkippedAndTheKnownOnesFlashed()
+        {
+            string images = Images();
+            TestFiles.Write(images, "modem.img", 1 << 20, 3);
+            double time = 0, size = 0, throughput = 0;
+            bool flashed = false, flashedAsynch = false;
+            string log = TestFiles.Output(() => flashed = test.UploadAPImageUsingFastBoot(Serial, Bin, images, "boot.img,modem.img,system.img", 30, out time, out size, out throughput));
+            log += TestFiles.Output(() => flashedAsynch = test.UploadAPImageUsingFastBoot_Asynch(Serial, Bin, images, "boot.img,modem.img,system.img", 30, 30, out time, out size, out throughput));
+
+            Assert.True(flashed);
+            Assert.True(flashedAsynch);
+            Assert.Equal(3, size);
+            Assert.Equal(4, Regex.Matches(log, "Executing the command .* flash (boot|system) ").Count);
+            Assert.DoesNotContain("modem.img\"", log);
         }
 
         [Fact]

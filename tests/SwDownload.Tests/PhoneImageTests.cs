@@ -176,6 +176,24 @@ namespace SwDownload.Tests
         }
 
         [Fact]
+        public void CdtUploadFindsThePatchFileInARelativeBuildFolder()
+        {
+            foreach (string name in new[] { "prog.mbn", "cdt.bin", "rawprogram0.xml", "patch0.xml" })
+                TestFiles.Write(folder, name, 512, 4);
+            string directory = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = Path.GetDirectoryName(folder);
+            try
+            {
+                TestFiles.UseBuildFolder(Path.GetFileName(folder));
+                Assert.True(test.QPHONEMS_UploadEmmcUserParitionImageWithCDT("prog.mbn", "rawprogram0.xml", "patch0.xml", "cdt.bin", SwDownloadTest.SelectOption.No));
+            }
+            finally
+            {
+                Environment.CurrentDirectory = directory;
+            }
+        }
+
+        [Fact]
         public void QcnBackupRestoresTheNvItems()
         {
             string definitions = TestFiles.Write(folder, "nv.def", "NV 4711\nNV 4712\n");
