@@ -76,12 +76,17 @@ namespace QTMRunner
                 }
                 catch (Exception e)
                 {
-                    Exception thrown = e is TargetInvocationException ? e.InnerException : e;
-                    Console.WriteLine((step.Test ?? setting.Key) + " threw " + thrown.GetType().Name + ": " + thrown.Message);
+                    ReportThrown(step.Test ?? setting.Key, e);
                     return false;
                 }
             }
             return true;
+        }
+
+        static void ReportThrown(string name, Exception e)
+        {
+            Exception thrown = e is TargetInvocationException ? e.InnerException : e;
+            Console.WriteLine(name + " threw " + thrown.GetType().Name + ": " + thrown.Message);
         }
 
         /// <summary>
@@ -159,8 +164,7 @@ namespace QTMRunner
             }
             catch (Exception e)
             {
-                Exception thrown = e is TargetInvocationException ? e.InnerException : e;
-                Console.WriteLine(step.Test + " threw " + thrown.GetType().Name + ": " + thrown.Message);
+                ReportThrown(step.Test, e);
                 return false;
             }
 
