@@ -621,23 +621,23 @@ namespace SwDownload
                 Dictionary<string, string> digestPerFileDict = new Dictionary<string, string>();
                 foreach (string digestperfiledir in DigestPerFileList)
                 {
-                    // Opened with the system ANSI code page. If an exception is thrown, the reader
-                    // is not closed.
-                    StreamReader sr = new StreamReader(digestperfiledir, System.Text.Encoding.Default);
-                    // Get signature from digestperfile.digest
-                    string line;
-                    while ((line = sr.ReadLine()) != null)
+                    // Opened with the system ANSI code page, and closed even when a line throws.
+                    using (StreamReader sr = new StreamReader(digestperfiledir, System.Text.Encoding.Default))
                     {
-                        // Remove '
-                        string temp_Key1 = line.Substring(1, line.LastIndexOf('\'') - 1);
-                        // Remove path
-                        temp_Key1 = Path.GetFileName(temp_Key1);
-                        temp_Key1 += line.Substring(line.LastIndexOf('\'') + 1, line.LastIndexOf(')') - line.LastIndexOf('\''));
-                        // Remove ) and space, make it upper case
-                        string temp_Key2 = line.Substring(line.LastIndexOf(')') + 2, 64).ToUpper();
-                        digestPerFileDict.Add(temp_Key1, temp_Key2);
+                        // Get signature from digestperfile.digest
+                        string line;
+                        while ((line = sr.ReadLine()) != null)
+                        {
+                            // Remove '
+                            string temp_Key1 = line.Substring(1, line.LastIndexOf('\'') - 1);
+                            // Remove path
+                            temp_Key1 = Path.GetFileName(temp_Key1);
+                            temp_Key1 += line.Substring(line.LastIndexOf('\'') + 1, line.LastIndexOf(')') - line.LastIndexOf('\''));
+                            // Remove ) and space, make it upper case
+                            string temp_Key2 = line.Substring(line.LastIndexOf(')') + 2, 64).ToUpper();
+                            digestPerFileDict.Add(temp_Key1, temp_Key2);
+                        }
                     }
-                    sr.Close();
                 }
                 return digestPerFileDict;
             }

@@ -53,10 +53,10 @@ namespace SwDownload
             String LogicalDrive = DevicePath.TrimEnd(new char[] { '\\' });
 
             // Open the handle to the logical drive
-            UInt32 INVALID_HANDLE_VALUE = 0;
+            // CreateFile reports failure with the handle value -1.
+            IntPtr INVALID_HANDLE_VALUE = new IntPtr(-1);
             IntPtr hDevice = CreateFile(LogicalDrive, 0, 0, IntPtr.Zero, OPEN_EXISTING, 0, IntPtr.Zero);
-            // Only a zero handle is treated as failure here.
-            if (hDevice.ToInt32() != INVALID_HANDLE_VALUE)
+            if (hDevice != INVALID_HANDLE_VALUE)
             {
                 try
                 {

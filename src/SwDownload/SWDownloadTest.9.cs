@@ -338,11 +338,11 @@ namespace SwDownload
                     }
                 }
 
-                // An empty result is only logged. returnValue was already true, so the method
-                // still returns true in that case.
+                // An empty result is logged and fails the read.
                 if (String.IsNullOrEmpty(NV_OutputValue))
                 {
                     DebugMessage.Write("Error", "Error Reading NV_ID " + NV_ID.ToString(), TraceLevel.Verbose);
+                    returnValue = false;
                 }
                 else
                 {
@@ -494,11 +494,11 @@ namespace SwDownload
         {
             string updatedHostFileName = "";
 
-            // The host file must already exist under its undecorated name, even for a download.
-            // Only the decorated name is passed on to the transfer.
-            if (!File.Exists(hostFileName))
+            // The host file's folder must exist; a download creates the file there. Only the
+            // decorated name is passed on to the transfer.
+            if (!Directory.Exists(Path.GetDirectoryName(Path.GetFullPath(hostFileName))))
             {
-                throw new Exception("Host file " + hostFileName + " does not exists");
+                throw new Exception("Host folder of " + hostFileName + " does not exists");
             }
 
             string dir = Path.GetDirectoryName(hostFileName);
@@ -602,9 +602,9 @@ namespace SwDownload
                     UpdateDebugWindow("Attempting to break down FFU file first time, please wait..\n");
                                         
                     // The first breakdown writes the split files, and the validate call after it
-                    // creates ImageTimestamp.dat from the .bin and .xml files now in the folder.
-                    // When the file is missing, that validate call returns true without comparing
-                    // anything.
+                    // creates ImageTimestamp.dat from the .bin, .xml and .ffu files now in the
+                    // folder. When the file is missing, that validate call returns true without
+                    // comparing anything.
                     phone.QPHONEMS_FFUToRawProgram(imageFullPath, imageFolderPath);
                     ImageRawProgramWasMadeForFirstTime = ValidateImageTimeStamps(imageFolderPath);
 
@@ -1016,7 +1016,7 @@ namespace SwDownload
                 DirectoryInfo d = new DirectoryInfo(folder); //grabs the contain of the directory
 
                 // loads all the files into hashtable
-                var Files = d.GetFiles("*.bin").Union(d.GetFiles("*.xml")).ToArray();
+                var Files = d.GetFiles("*.bin").Union(d.GetFiles("*.xml")).Union(d.GetFiles("*.ffu")).ToArray();
                 foreach (FileInfo file in Files)
                 {
                     // The timestamps are stored with DateTime.ToString, which uses the current

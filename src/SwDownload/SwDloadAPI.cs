@@ -228,6 +228,7 @@ namespace SwDownload
             PortStr = port;
             FlatBuildXmlStr = provisionfilename;
             SearchPath = searchpath;
+            ResetPhone = resetphone;
         }
 
         public void SetFlatBuildDownloadArgument(string port,
@@ -313,6 +314,7 @@ namespace SwDownload
             MetaBuildXmlStr = metabuildstr;
             MetaBuildFlavor = flavor;
             SearchPath = searchpath;
+            DigestPerFileStr = digestperfilpath;
             ConvertProgramToRead = true;
         }
 
@@ -427,9 +429,10 @@ namespace SwDownload
                         throw new Exception("Invalid FHLoader argumet configuration");
 
                     // Values are wrapped in double quotes, e.g. --port="\\.\COM5"; quotes inside
-                    // the value are not escaped.
+                    // the value are not escaped. Trailing backslashes are doubled so that they do
+                    // not escape the closing quote.
                     strArg += "=\"" + strValue;
-                    strArg += @"""";
+                    strArg += new string('\\', strValue.Length - strValue.TrimEnd('\\').Length) + @"""";
                 }
             }
 

@@ -526,9 +526,7 @@ namespace SwDownload
                     phone.GetLastSoftwareDownloadErrorInfo(ref strErrorInfo);
                     UpdateDebugWindow("Failed to program the device: " + strErrorInfo);
                     UpdateDebugWindow("ErrorCode: " + DisplayInfoOnSwDownloadErrorCode(QMSLErrorCode));
-                    // The error text read from the library is logged but not stored, so
-                    // SwDownloadErrorInfo stays empty after a failed switch.
-                    SwDownloadErrorInfo = "";
+                    SwDownloadErrorInfo = strErrorInfo;
                     RecordCallBacks(out sCallBackInfo);
                     return false;
                 }
@@ -582,7 +580,7 @@ namespace SwDownload
                     phone.GetLastSoftwareDownloadErrorInfo(ref strErrorInfo);
                     UpdateDebugWindow("Failed to program the device: " + strErrorInfo);
                     UpdateDebugWindow("ErrorCode: " + DisplayInfoOnSwDownloadErrorCode(QMSLErrorCode));
-                    SwDownloadErrorInfo = "";
+                    SwDownloadErrorInfo = strErrorInfo;
                     RecordCallBacks(out sCallBackInfo);
                     return false;
                 }

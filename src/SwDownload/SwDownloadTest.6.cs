@@ -102,7 +102,7 @@ namespace SwDownload
                     // The file must hold exactly numPartitionSectors sectors of sectorSizeInBytes
                     // each, for example 256 sectors of 512 bytes gives 131072 bytes. A cached file
                     // with a different length is rejected here rather than uploaded.
-                    if (fileInfo.Length != (sectorSizeInBytes * numPartitionSectors))
+                    if (fileInfo.Length != ((long)sectorSizeInBytes * numPartitionSectors))
                     {
                         throw new Exception("empty section file size is not correct");
                     }

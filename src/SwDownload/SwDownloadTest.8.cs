@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Xml.Serialization;
 using System.Management;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Text.RegularExpressions;
 
 using QC.QTMDotNetKernelInterface;
@@ -40,10 +41,12 @@ namespace SwDownload
                 }
 
                 strCommand = Path.Combine(fastbootToolDirectory, strCommand);
+                // The tool and image paths are quoted so spaces in them stay one argument.
+                strCommand = "\"" + strCommand + "\"";
                 strCommand += " -s ";
                 strCommand += token;
 
-                String strCommandLine = strCommand + " " + fastBootParams + " " + file;
+                String strCommandLine = strCommand + " " + fastBootParams + " \"" + file + "\"";
 
                 string cmd = "";
                 cmd = strCommandLine;
@@ -251,7 +254,8 @@ namespace SwDownload
                 }
                 if (fastbootToolDirectory.Length > 0)
                 {
-                    strCommand = Path.Combine(fastbootToolDirectory, strCommand);
+                    // Quoted so a directory containing spaces stays one argument.
+                    strCommand = "\"" + Path.Combine(fastbootToolDirectory, strCommand) + "\"";
                 }
 
                 string RawString = RawCmdString.TrimStart();
@@ -306,7 +310,8 @@ namespace SwDownload
                 }
                 if (fastbootToolDirectory.Length > 0)
                 {
-                    strCommand = Path.Combine(fastbootToolDirectory, strCommand);
+                    // Quoted so a directory containing spaces stays one argument.
+                    strCommand = "\"" + Path.Combine(fastbootToolDirectory, strCommand) + "\"";
                 }
 
                 string RawString = RawCmdString.TrimStart();
@@ -370,6 +375,8 @@ namespace SwDownload
 
 
                 strCommand = Path.Combine(fastbootToolDirectory, strCommand);
+                // Quoted so a directory containing spaces stays one argument.
+                strCommand = "\"" + strCommand + "\"";
                 strCommand += " -s ";
                 strCommand += token;
                 strCommand += " erase";
@@ -438,7 +445,9 @@ namespace SwDownload
                 // finished.
                 WaitSucess = m_ADBEvent.WaitOne(timeoutMilliSecForResponse);
 
-                p.WaitForExit(timeoutMilliSecForEveryCommand);
+                // After the timed wait, the untimed one lets the handler take the last lines.
+                if (p.WaitForExit(timeoutMilliSecForEveryCommand))
+                    p.WaitForExit();
 
                 #region check timeouts
                 if (!p.HasExited)
@@ -541,9 +550,9 @@ namespace SwDownload
                 sw.WriteLine(command);
                 sw.Close();
 
-                // ReadToEnd returns only after cmd closes its error stream, so the WaitForExit
-                // timeout below starts counting after the output is complete.
-                str = sr.ReadToEnd();
+                // The error stream is read while the process runs, so the timeout below also ends
+                // a command that never finishes, such as fastboot waiting for a device.
+                Task<string> errorText = sr.ReadToEndAsync();
 
                 p.WaitForExit(timeoutMilliSecForEveryCommand);
 
@@ -566,6 +575,7 @@ namespace SwDownload
                         throw new Exception("Timedout, and not responding; therefore, Kill the process");
                     }
                 }
+                str = errorText.Result;
             }
             UpdateDebugWindow(str);
             return str;
@@ -926,7 +936,7 @@ namespace SwDownload
                         fileName = fileName.Insert(fileName.IndexOf(".txt"), "_" + portConcatination + "_" + strTimeStamp);
                     }
 
-                    phone.StartLogging(fileName);
+                    phone.StartLogging(Path.Combine(SwDownload_Log, fileName));
                     return true;
                 }
                 else
@@ -1014,9 +1024,11 @@ namespace SwDownload
                 throw new Exception("Directory " + targetDirectory + " does not exist");
             }
 
-            FileStream fileStream = new FileStream(@"C:\SwDownloadConfig.xml", FileMode.Open, FileAccess.Read, FileShare.Read);
-            XmlSerializer serializer = new XmlSerializer(typeof(DeviceConfiguration));
-            DeviceConfiguration listoffiles = (DeviceConfiguration)serializer.Deserialize(fileStream);
+            using (FileStream fileStream = new FileStream(@"C:\SwDownloadConfig.xml", FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                XmlSerializer serializer = new XmlSerializer(typeof(DeviceConfiguration));
+                DeviceConfiguration listoffiles = (DeviceConfiguration)serializer.Deserialize(fileStream);
+            }
         }
 
         private string DisplayInfoOnSwDownloadErrorCode(int errorCode)
@@ -1179,7 +1191,11 @@ namespace SwDownload
                 {
                     StreamReader sr = p.StandardOutput;
 
-                    str = sr.ReadToEnd();
+                    // Input is closed and both outputs are read while the process runs, so the
+                    // process can neither block on them nor outlast the timeout.
+                    p.StandardInput.Close();
+                    p.BeginErrorReadLine();
+                    Task<string> outputText = sr.ReadToEndAsync();
 
                     p.WaitForExit(timeoutMilliSecForCommand);
 
@@ -1197,6 +1213,7 @@ namespace SwDownload
                             throw new Exception("Timedout, and not responding; therefore, Kill the process");
                         }
                     }
+                    str = outputText.Result;
 
                     // With a file destination, the file contents replace what the process printed
                     // before the match.

@@ -225,7 +225,7 @@ namespace SwDownload
                                     if (strValueName.Equals(adnKey.GetValue(PARENT_ID_PREFIX)))
                                     {
                                         String[] adnValues = adnName.Split('&');
-                                        if (adnValues.Length > 0)
+                                        if (adnValues.Length >= 4)
                                             return new PhysicalUSBAddress(adnValues[1], adnValues[3]);
                                     }
                                 }
@@ -370,6 +370,9 @@ namespace SwDownload
                                             if (strValueName.Equals(adnRoot.OpenSubKey(adnName).GetValue(PARENT_ID_PREFIX)))
                                             {
                                                 String[] adnValues = adnName.Split('&');
+                                                if (adnValues.Length < 4)
+                                                    return null;
+
                                                 return new PhysicalUSBAddress(adnValues[1], adnValues[3]);
                                             }
                                         }
@@ -378,6 +381,9 @@ namespace SwDownload
                                 else
                                 {
                                     String[] strings = keyname.Split('&');
+                                    if (strings.Length < 4)
+                                        return null;
+
                                     return new PhysicalUSBAddress(strings[1], strings[3]);
                                 }
                             }
@@ -433,15 +439,16 @@ namespace SwDownload
         }
 
         /// <summary>
-        /// LIKE "%COM5%" also matches COM50 and higher, so only entries naming QDLoader or
-        /// Diagnostics are accepted.
+        /// Device names end in "(COMn)", so LIKE "%(COM5)%" finds COM5 and not COM50; only entries
+        /// naming QDLoader or Diagnostics are accepted.
         /// </summary>
         public static VirtualUSBAddress GetVidPidFromWMI(int virtualPort)
         {
             // First query the WMI information for the COM port information
-            String query = "SELECT * FROM Win32_PnPEntity WHERE Name LIKE " + "\"%COM" + virtualPort.ToString() + "%\"";
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", query);
-            foreach (ManagementObject mgmtObj in searcher.Get())
+            String query = "SELECT * FROM Win32_PnPEntity WHERE Name LIKE " + "\"%(COM" + virtualPort.ToString() + ")%\"";
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", query))
+            using (ManagementObjectCollection results = searcher.Get())
+            foreach (ManagementObject mgmtObj in results)
             {
                 String name = (String)mgmtObj["Name"];
                 // Found the right entry, If name is not QDLoader or Diagnostics, continue
@@ -527,8 +534,9 @@ namespace SwDownload
                     continue;
                 }
                 PhysicalUSBAddress addr = GetPhysicalUSBAddress(port);
-                // addr may be null; Equals returns false then, so unmapped ports are passed over.
-                if (physicalAddress.Equals(addr) && (oldPort != port))
+                // addr may be null; Equals returns false then, so unmapped ports are passed over. An
+                // old port with no physical address finds none.
+                if (physicalAddress != null && physicalAddress.Equals(addr) && (oldPort != port))
                 {
                     return port;
                 }
@@ -544,7 +552,7 @@ namespace SwDownload
                 // Unlike the overload above, a non-numeric port name here throws.
                 int port = Convert.ToInt32(portName.Substring(3));
                 PhysicalUSBAddress addr = GetPhysicalUSBAddress(port, strMI);
-                if (physicalAddress.Equals(addr) && (oldPort != port))
+                if (physicalAddress != null && physicalAddress.Equals(addr) && (oldPort != port))
                 {
                     return port;
                 }

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -89,6 +90,37 @@ namespace SwDownload.Tests
 
             Assert.True(test.ExecuteFastBootRebootCommand(Serial, Bin));
             Assert.Equal(0, test.SwDownloadErrCode);
+        }
+
+        [Fact]
+        public void ToolAndImagePathsWithSpacesStayOneArgument()
+        {
+            string tools = Path.Combine(TestFiles.NewFolder(), "fast boot");
+            Directory.CreateDirectory(tools);
+            File.Copy(Path.Combine(Bin, "fastboot"), Path.Combine(tools, "fastboot"));
+            string images = Path.Combine(Images(), "AP images");
+            Directory.CreateDirectory(images);
+            string boot = TestFiles.Write(images, "boot.img", 1024, 1);
+            string response;
+
+            Assert.True(test.ExecuteFastBootFlashCommand(Serial, tools, "flash boot", boot, 30000));
+            Assert.True(test.ExecuteFastBootEraseCommand(Serial, tools, "system", 30000));
+            Assert.True(test.FastBootRawCommand(Serial, tools, "getvar product", 10, out response));
+            Assert.Contains("OKAY", response);
+            Assert.True(test.FastBootRawCommand_Asynch(Serial, tools, "getvar product", 10, 10, out response));
+            Assert.Contains("OKAY", response);
+        }
+
+        [Fact]
+        public void FlashEndsAtTheTimeoutWhileFastbootWaitsForItsDevice()
+        {
+            string tools = TestFiles.Write(TestFiles.NewFolder(), "fastboot", "#!/bin/sh\necho '< waiting for any device >' >&2\nsleep 20\n");
+            Process.Start("chmod", "+x " + tools).WaitForExit();
+
+            Stopwatch watch = Stopwatch.StartNew();
+            Assert.False(test.ExecuteFastBootFlashCommand(Serial, Path.GetDirectoryName(tools), "flash boot", Path.Combine(Images(), "boot.img"), 1000));
+            Assert.InRange(watch.ElapsedMilliseconds, 0, 10000);
+            Assert.InRange(test.SwDownloadErrCode, 1157, 1158);
         }
 
         [Fact]

@@ -273,7 +273,6 @@ namespace SwDownload.Tests
         {
             string host = TestFiles.Write(folder, "prov.txt", "provisioning");
             TestFiles.Write(folder, "provSN9.txt", "provisioning for SN9");
-            TestFiles.Write(folder, "out.txt", "");
             GlobalVariable.SetGlobalVariable("SN", "SN9");
             GlobalVariable.SetGlobalVariable("PANEL", "");
 
@@ -297,6 +296,11 @@ namespace SwDownload.Tests
             string output = TestFiles.Output(() => Assert.True(test.QPHONEMS_BreakDownFFUToRawProgram("image.ffu")));
             Assert.Contains("Timestamp of rawprogram0.xml has not changed", output);
             Assert.True(test.ValidateImageTimeStamps(folder));
+
+            File.SetLastWriteTime(TestFiles.Write(folder, "image.ffu", 6000, 8), DateTime.Now.AddHours(1));
+            output = TestFiles.Output(() => Assert.True(test.QPHONEMS_BreakDownFFUToRawProgram("image.ffu")));
+            Assert.Contains("Breaking down the FFU file", output);
+            Assert.Equal(6000, new FileInfo(Path.Combine(folder, "image.bin")).Length);
 
             File.Delete(Path.Combine(folder, "patch0.xml"));
             Assert.False(test.ValidateImageTimeStamps(folder));

@@ -213,7 +213,7 @@ namespace SwDownload.Tests
             try
             {
                 Assert.True(test.EnableQMSLLogging("station.txt", "3", false));
-                Assert.True(File.Exists(Path.Combine(folder, "station_3.txt")));
+                Assert.True(File.Exists(Path.Combine(folder, @"C:\Talvavan\QRD\SWDL\QMSL_Log\", "station_3.txt")));
                 Assert.False(test.EnableQMSLLogging("station.log", "3", false));
             }
             finally

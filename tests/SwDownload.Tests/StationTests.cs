@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using QC.QTMDotNetKernelInterface;
 using Xunit;
 
@@ -75,6 +76,13 @@ namespace SwDownload.Tests
                 Assert.False(test.ExecuteContext(folder, "echo", "flash failed", "console", "done", 5000));
                 Assert.True(test.ExecuteContext(folder, "cp", "/etc/hostname result.txt", "result.txt", ".+", 5000));
                 Assert.Equal(folder, Directory.GetCurrentDirectory());
+
+                // Much standard error must not block the tool, and a tool that runs on ends at the timeout.
+                Task<bool> run = Task.Run(() => test.ExecuteContext(folder, "sh", "-c \"head -c 200000 /dev/zero >&2; echo flash done\"", "console", "flash done", 5000));
+                Assert.True(run.Wait(30000) && run.Result);
+                Stopwatch watch = Stopwatch.StartNew();
+                Assert.False(test.ExecuteContext(folder, "sleep", "20", "console", "", 1000));
+                Assert.InRange(watch.ElapsedMilliseconds, 0, 10000);
             }
             finally
             {
