@@ -98,7 +98,7 @@ namespace SwDownload.Tests
             string tools = Path.Combine(TestFiles.NewFolder(), "fast boot");
             Directory.CreateDirectory(tools);
             File.Copy(Path.Combine(Bin, "fastboot"), Path.Combine(tools, "fastboot"));
-            string images = Path.Combine(Images(), "AP images");
+            string images = Path.Combine(TestFiles.NewFolder(), "AP images");
             Directory.CreateDirectory(images);
             string boot = TestFiles.Write(images, "boot.img", 1024, 1);
             string response;
