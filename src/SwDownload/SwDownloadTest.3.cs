@@ -317,7 +317,7 @@ namespace SwDownload
         // so Verify_Error_Type gets false.
         if (!foundPort )
         {
-          iSwDownloadErrCode = 1102;
+          iSwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_PORT_NOT_FOUND_ConnectToServer;
           Verify_Error_Type(bWasErrAutoType);
           UpdateDebugWindow("Target port: " + iPortNumber.ToString() + " was not found!");
           ErrorInfo = "PortNotFound";
@@ -330,7 +330,7 @@ namespace SwDownload
         if (!VerifyPhoneConnect(20, 1000))
         {
           UpdateDebugWindow("Phone is not connected: " + iPortNumber.ToString());
-          iSwDownloadErrCode = 1103;
+          iSwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_PHONE_NOT_CONNECTED_ConnectToServer;
           Verify_Error_Type(bWasErrAutoType);
           phone.DisconnectServer();
           ErrorInfo = "PhoneNotConnected";
@@ -537,12 +537,12 @@ namespace SwDownload
         // 1105 for null or 1106 for empty.
         if (expectedPortInformation == null)
         {
-          iSwDownloadErrCode = 1105;
+          iSwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_PORT_INFO_IS_NULL;
           throw new System.Exception("Expected port information can not be null");
         }
         if (expectedPortInformation.Length == 0)
         {
-          iSwDownloadErrCode = 1106;
+          iSwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_NO_PORT_INFORMATION;
           throw new System.Exception("No port information provided");
         }
         string[] portsInArray = expectedPortInformation.Split(new char[] { ',' });
@@ -703,7 +703,7 @@ namespace SwDownload
       if (phone == null)
       {
         UpdateDebugWindow("Failed to get the phone object");
-        iSwDownloadErrCode = 1109;
+        iSwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_TO_GET_PHONE_OBJECT_SB2MultiImageUpload;
         Verify_Error_Type(bWasErrAutoType);
         return false;
       }      
@@ -714,7 +714,7 @@ namespace SwDownload
         if (phone.IsPhoneConnected() == false)
         {
           UpdateDebugWindow("Phone is not connected correctly");
-          iSwDownloadErrCode = 1110;
+          iSwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_PHONE_NOT_CONNECTED_CORRECTLY;
           Verify_Error_Type(bWasErrAutoType);
           phone.DisconnectAllServers();
           return false;

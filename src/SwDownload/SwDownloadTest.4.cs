@@ -45,7 +45,7 @@ namespace SwDownload
                 UpdateDebugWindow("Failed to get the phone object");
                 // Each test sets its own code (1111 to 1115) so the log shows which test found no
                 // phone object.
-                SwDownloadErrCode = 1111;
+                SwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_TO_GET_PHONE_OBJECT_QPHONEMS_UploadSB1BootLoader;
                 // isException is still false here, which tells Verify_Error_Type that this was a
                 // setup failure and not a thrown exception.
                 Verify_Error_Type(isException);
@@ -178,7 +178,7 @@ namespace SwDownload
             if (phone == null)
             {
                 UpdateDebugWindow("Failed to get the phone object");
-                SwDownloadErrCode = 1112;
+                SwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_TO_GET_PHONE_OBJECT_QPHONEMS_UploadSB1MultiImage;
                 Verify_Error_Type(isException);
                 return false;
             }
@@ -380,7 +380,7 @@ namespace SwDownload
             if (phone == null)
             {
                 UpdateDebugWindow("Failed to get the phone object");
-                SwDownloadErrCode = 1113;
+                SwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_TO_GET_PHONE_OBJECT_QPHONEMS_UploadSB2MultiImage;
                 Verify_Error_Type(isException);
                 return false;
             }
@@ -496,7 +496,7 @@ namespace SwDownload
             if (phone == null)
             {
                 UpdateDebugWindow("Failed to get the phone object");
-                SwDownloadErrCode = 1114;
+                SwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_TO_GET_PHONE_OBJECT_QPHONEMS_SwitchToDownloadMode;
                 Verify_Error_Type(isException);
                 return false;
             }
@@ -550,7 +550,7 @@ namespace SwDownload
             if (phone == null)
             {
                 UpdateDebugWindow("Failed to get the phone object");
-                SwDownloadErrCode = 1115;
+                SwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_TO_GET_PHONE_OBJECT_QPHONEMS_SwitchToDownloadMode_NopValidationOptional;
                 Verify_Error_Type(isException);
                 return false;
             }

@@ -379,7 +379,7 @@ namespace SwDownload
             if (null == this.phone)
             {
                 UpdateDebugWindow("Failed to get the phone object");
-                SwDownloadErrCode = 1116;
+                SwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_TO_GET_PHONE_OBJECT_QPHONEMS_DLoad_SendNop;
                 Verify_Error_Type(bUseQCOM);
                 return false;
             }
@@ -411,7 +411,7 @@ namespace SwDownload
             if (null == this.phone)
             {
                 UpdateDebugWindow("Failed to get the phone object");
-                SwDownloadErrCode = 1117;
+                SwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_TO_GET_PHONE_OBJECT_QPHONEMS_DLoad_SendNop_WithRetries;
                 Verify_Error_Type(bUseQCOM);
                 return false;
             }
@@ -455,7 +455,7 @@ namespace SwDownload
             if (null == this.phone)
             {
                 UpdateDebugWindow("Failed to get the phone object");
-                SwDownloadErrCode = 1118;
+                SwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_TO_GET_PHONE_OBJECT_QPHONEMS_UploadEmmcUserParitionImage;
                 Verify_Error_Type(bUseQCOM);
                 return false;
             }
@@ -466,7 +466,7 @@ namespace SwDownload
             if (!Directory.Exists(sBuildDir))
             {
                 UpdateDebugWindow("Build directory does not exists !" + sBuildDir);
-                SwDownloadErrCode = 1119;
+                SwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_BUILD_DIRECTORY_DOES_NOT_EXIST;
                 Verify_Error_Type(bUseQCOM);
                 return false;
             }
@@ -484,7 +484,7 @@ namespace SwDownload
                 if (!File.Exists(sEmmcUserPartitionImage))
                 {
                     UpdateDebugWindow(String.Format("File {0} does not exists!", sEmmcUserPartitionImage));
-                    SwDownloadErrCode = 1120;
+                    SwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_PARTITION_IMAGE_FILE_DOES_NOT_EXIST;
                     Verify_Error_Type(bUseQCOM);
                     return false;
                 }
@@ -504,7 +504,7 @@ namespace SwDownload
                     if (!File.Exists(this.sARMPRGFileName))
                     {
                         UpdateDebugWindow(String.Format("File {0} does not exists!", this.sARMPRGFileName));
-                        SwDownloadErrCode = 1121;
+                        SwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_ARMPRG_FILE_DOES_NOT_EXIST;
                         Verify_Error_Type(bUseQCOM);
                         return false;
                     }
@@ -889,7 +889,7 @@ namespace SwDownload
 
                 if (!File.Exists(nvDefinitionFile))
                 {
-                    SwDownloadErrCode = 1124;
+                    SwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_UNABLE_TO_FIND_NV_DEFINITION_FILE;
                     throw new Exception("NV Definition file lis not found!");
                 }
 
@@ -962,7 +962,7 @@ namespace SwDownload
                 }
                 if (!bNvLoaded)
                 {
-                    SwDownloadErrCode = 1125;
+                    SwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_NV_LOAD_FROM_MOBILE;
                     throw new Exception("Failed QLIB_NV_LoadNVsFromMobile");
                 }
                 UpdateDebugWindow(string.Format("NvItems Laoded from phone {0}", numNvItemsLoadedFromPhone));

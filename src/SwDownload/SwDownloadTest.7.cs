@@ -90,7 +90,7 @@ namespace SwDownload
 
                 if (!File.Exists(qcnFile))
                 {
-                    SwDownloadErrCode = 1126;
+                    SwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_QCN_FILE_NOT_FOUND;
                     throw new Exception("QCN file: " + qcnFile + " Not found!");
                 }
 
@@ -129,7 +129,7 @@ namespace SwDownload
 
                 if (!bWriteSuccess)
                 {
-                    SwDownloadErrCode = 1127;
+                    SwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_NV_WRITE_TO_MOBILE;
                     throw new Exception("Failed NV_WriteNVsToMobile");
                 }
 
@@ -205,7 +205,7 @@ namespace SwDownload
             catch (Exception e)
             {
                 // Every failure here, including a wrong SPC length, reports 1168.
-                SwDownloadErrCode = 1168;
+                SwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_SEND_DEFAULT_SPC;
                 Verify_Error_Type(false);
                 UpdateDebugWindow(e.Message);
                 return false;
@@ -233,7 +233,7 @@ namespace SwDownload
                 // not a naming problem.
                 if (!VerifyPhoneConnect(20, 1000))
                 {
-                    SwDownloadErrCode = 1169;
+                    SwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_BACKUPNVFROMMOBILETOQCN;
                     Verify_Error_Type(true);
                     return false;
                 }
@@ -336,7 +336,7 @@ namespace SwDownload
             }
             catch (Exception e)
             {
-                SwDownloadErrCode = 1170;
+                SwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_CHECKDEVICESTATUS;
                 Verify_Error_Type(false);
                 UpdateDebugWindow(e.Message);
                 return false;
@@ -360,7 +360,7 @@ namespace SwDownload
             }
             else
             {
-                SwDownloadErrCode = 1128;
+                SwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_PHONE_VERSION;
                 Verify_Error_Type(bValue);
                 return false;
             }
@@ -371,7 +371,7 @@ namespace SwDownload
             }
             else
             {
-                SwDownloadErrCode = 1129;
+                SwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_COMPILE_DATE;
                 Verify_Error_Type(bValue);
                 return false;
             }
@@ -468,7 +468,7 @@ namespace SwDownload
                 {
                     // The code is set and passed to Verify_Error_Type here because the catch below
                     // only logs the message.
-                    SwDownloadErrCode = 1160;
+                    SwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_DIRECTORY_DOES_NOT_EXISTS;
                     Verify_Error_Type(bRetVal);
                     throw new Exception("Directory: " + sDirectoryName + " does not exists!");
                 }
@@ -704,13 +704,13 @@ namespace SwDownload
                             return bRetVal;
                         }
                     }
-                    SwDownloadErrCode = 1136;
+                    SwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_TO_FIND_PORT;
                     Verify_Error_Type(bRetVal);
                     UpdateDebugWindow("Failed to find the target port " + portName);
                 }
                 else
                 {
-                    SwDownloadErrCode = 1137;
+                    SwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_PORT_NOT_GREATER_THAN_ZERO;
                     throw new Exception("PortNumber needs to be > 0");
                 }
             }
@@ -915,25 +915,25 @@ namespace SwDownload
                 // quotes, &, |, <, >, ^ or % are refused.
                 if (token.Length == 0 || token.IndexOfAny(new char[] { '"', '&', '|', '<', '>', '^', '%' }) >= 0)
                 {
-                    SwDownloadErrCode = 1138;
+                    SwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_INCORRECT_TOKEN_PROVIDED_UploadAPImageUsingFastboot;
                     throw new Exception("Incorrect Token provided!");
                 }
 
                 if (fastbootToolDirectory.Length > 0 && !Directory.Exists(fastbootToolDirectory))
                 {
-                    SwDownloadErrCode = 1139;
+                    SwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_NO_FASTBOOT_TOOL_DIRECTORY_UploadAPImageUsingFastboot;
                     throw new Exception("FastBoot Tool Directory does not exists! " + fastbootToolDirectory);
                 }
                 
                 if(!Directory.Exists(apImageDirectory))
                 {
-                    SwDownloadErrCode = 1140;
+                    SwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_NO_APIMAGE_TOOL_DIRECTORY_UploadAPImageUsingFastboot;
                     throw new Exception("APImageDirectory Tool Directory does not exists! " + apImageDirectory);
                 }
 
                 if (commaDelimitedFileNames.Length == 0)
                 {
-                    SwDownloadErrCode = 1141;
+                    SwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_EMPTY_COMMA_DELIMITED_FILE_UploadAPImageUsingFastboot;
                     throw new Exception("Comma delimited file name field is empty " + commaDelimitedFileNames);
                 }
 
@@ -957,7 +957,7 @@ namespace SwDownload
 
                 if (filesToDownload.Length == 0)
                 {
-                    SwDownloadErrCode = 1142;
+                    SwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_TO_GET_FILE_NAMES;
                     throw new Exception("Failed to get the file names !");
                 }
                 string entireCommand;
@@ -1009,7 +1009,7 @@ namespace SwDownload
                     // files stay flashed and the totals stay 0.
                     if (!System.Text.RegularExpressions.Regex.IsMatch(fastbootResponse, fastbootFlashRegular))
                     {
-                        SwDownloadErrCode = 1143;
+                        SwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_TO_PROGRAM_COMMAND_UploadAPImageUsingFastboot;
                         throw new Exception("Failed to program the command " + entireCommand);
                     }
                     {

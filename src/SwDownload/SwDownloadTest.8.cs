@@ -30,13 +30,13 @@ namespace SwDownload
 
                 if (token.Length == 0)
                 {
-                    SwDownloadErrCode = 1144;
+                    SwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_INCORRECT_TOKEN_PROVIDED_ExecuteFastbootFlashCommand;
                     throw new Exception("Incorrect Token provided!");
                 }
 
                 if (!Directory.Exists(fastbootToolDirectory))
                 {
-                    SwDownloadErrCode = 1145;
+                    SwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_NO_FASTBOOT_TOOL_DIRECTORY_ExecuteFastbootFlashCommand;
                     throw new Exception("FastBoot Tool Directory does not exists! " + fastbootToolDirectory);
                 }
 
@@ -82,13 +82,13 @@ namespace SwDownload
 
                 if (token.Length == 0)
                 {
-                    SwDownloadErrCode = 1146;
+                    SwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_INCORRECT_TOKEN_PROVIDED_ExecuteFastbootRebootCommand;
                     throw new Exception("Incorrect Token provided!");
                 }
 
                 if (!Directory.Exists(fastbooToolDirectory))
                 {
-                    SwDownloadErrCode = 1147;
+                    SwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_NO_FASTBOOT_TOOL_DIRECTORY_ExecuteFastbootRebootCommand;
                     throw new Exception("FastBoot Tool Directory does not exists! " + fastbooToolDirectory);
                 }
 
@@ -160,12 +160,12 @@ namespace SwDownload
                     }
                     // 1148 is set both when no line matches and when the command printed nothing
                     // at all.
-                    SwDownloadErrCode = 1148;
+                    SwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_DEVICE_NOT_IN_FASTBOOT;
                     this.UpdateDebugWindow("Device not found to be in ADB mode with Token " + token);
                 }
                 else
                 {
-                    SwDownloadErrCode = 1148;
+                    SwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_DEVICE_NOT_IN_FASTBOOT;
                     this.UpdateDebugWindow("Device not found to be in ADB mode with Token " + token);
                 }
             }
@@ -300,12 +300,12 @@ namespace SwDownload
                 String strCommand = "fastboot";
                 if (token.Length == 0)
                 {
-                    SwDownloadErrCode = 1149;
+                    SwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_INCORRECT_TOKEN_PROVIDED_FastbootRawCommand;
                     throw new Exception("Incorrect Token provided!");
                 }
                 if ((fastbootToolDirectory.Length > 0) && (!Directory.Exists(fastbootToolDirectory)))
                 {
-                    SwDownloadErrCode = 1150;
+                    SwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_NO_FASTBOOT_TOOL_DIRECTORY_FastbootRawCommand;
                     throw new Exception("FastBoot Tool Directory does not exists! " + fastbootToolDirectory);
                 }
                 if (fastbootToolDirectory.Length > 0)
@@ -355,19 +355,19 @@ namespace SwDownload
 
                 if (token.Length == 0)
                 {
-                    SwDownloadErrCode = 1151;
+                    SwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_INCORRECT_TOKEN_PROVIDED_FastbootEraseCommand;
                     throw new Exception("Incorrect Token provided!");
                 }
 
                 if (EraseUserPartitionList.Length == 0)
                 {
-                    SwDownloadErrCode = 1152;
+                    SwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_INCORRECT_PARTITION_NAME_PROVIDED;
                     throw new Exception("Incorrect Partition name provided!");
                 }
 
                 if (!Directory.Exists(fastbootToolDirectory))
                 {
-                    SwDownloadErrCode = 1153;
+                    SwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_NO_FASTBOOT_TOOL_DIRECTORY_FastbootEraseCommand;
                     throw new Exception("FastBoot Tool Directory does not exists! " + fastbootToolDirectory);
                 }
 
@@ -395,7 +395,7 @@ namespace SwDownload
                     String strresponse = ExecuteCommand(cmd, timeoutMilliSecForEveryCommand);
                     if (Regex.IsMatch(strresponse, fastbootEraseRegular) == false)
                     {
-                        SwDownloadErrCode = 1154;
+                        SwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_TO_PROGRAM_COMMAND_FastbootEraseCommand;
                         throw new Exception("Failed to program the command " + cmd);
                     }
                 }
@@ -512,14 +512,14 @@ namespace SwDownload
                     {
                         p.ErrorDataReceived -= new DataReceivedEventHandler(process_ErrorDataReceived);
                         p.CloseMainWindow();
-                        SwDownloadErrCode = 1155;
+                        SwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_TIMEDOUT_CLOSING_THE_PROCESS_ExecuteCommand_StandardOut;
                         throw new Exception("Timedout! closing the process");
                     }
                     else
                     {
                         p.ErrorDataReceived -= new DataReceivedEventHandler(process_ErrorDataReceived);
                         p.Kill();
-                        SwDownloadErrCode = 1156;
+                        SwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_TIMEDOUT_KILL_THE_PROCESS_ExecuteCommand_StandardOut;
                         throw new Exception("Timedout, and not responding; therefore, Kill the process");
                     }
                 }
@@ -564,14 +564,14 @@ namespace SwDownload
                     {
                         p.ErrorDataReceived -= new DataReceivedEventHandler(process_ErrorDataReceived);
                         p.CloseMainWindow();
-                        SwDownloadErrCode = 1157;
+                        SwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_TIMEDOUT_CLOSING_THE_PROCESS_ExecuteCommand;
                         throw new Exception("Timedout! closing the process");
                     }
                     else
                     {
                         p.ErrorDataReceived -= new DataReceivedEventHandler(process_ErrorDataReceived);
                         p.Kill();
-                        SwDownloadErrCode = 1158;
+                        SwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_TIMEDOUT_KILL_THE_PROCESS_ExecuteCommand;
                         throw new Exception("Timedout, and not responding; therefore, Kill the process");
                     }
                 }
@@ -610,7 +610,7 @@ namespace SwDownload
             }
             else
             {
-                SwDownloadErrCode = 1159;
+                SwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_TO_FIND_FILE;
                 Verify_Error_Type(selectAdbRootDevice);
                 throw new Exception("Failed to find the file " + file);
             }
@@ -655,19 +655,19 @@ namespace SwDownload
                     }
                     else
                     {
-                        SwDownloadErrCode = 1160;
+                        SwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_DIRECTORY_DOES_NOT_EXISTS;
                         Verify_Error_Type(selectADBDevice);
                         throw new Exception("Directory: " + strString + " does not exists!");
                     }
                 }
                 if (!File.Exists(sCefsModemFileName))
                 {
-                    SwDownloadErrCode = 1161;
+                    SwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_TO_FIND_CEFS_MODEM_FILE;
                     throw new Exception("Failed to find CEFS file: " + sCefsModemFileName);
                 }
                 if (!File.Exists(sPartitionFileName))
                 {
-                    SwDownloadErrCode = 1162;
+                    SwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_TO_FIND_CEFS_PARTITION_FILE;
                     throw new Exception("Failed to find CEFS file: " + sPartitionFileName);
                 }
 
@@ -751,7 +751,7 @@ namespace SwDownload
                     // Ports of 1000 or less set 1163 and return false, after the base wait has
                     // already elapsed.
                     UpdateDebugWindow("Do not have the panel number in correct format: " + portNumber.ToString());
-                    SwDownloadErrCode = 1163;
+                    SwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_DELAY_BASED_ON_PORT;
                     Verify_Error_Type(selectADBDevice);
                 return false;
             }
@@ -804,7 +804,7 @@ namespace SwDownload
             catch (Exception theException)
             {
                 // A panel that is not a number sets 1164.
-                SwDownloadErrCode = 1164;
+                SwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_DELAY_BASED_ON_PANEL;
                 Verify_Error_Type(selectADBDevice);
                 UpdateDebugWindow(theException.Message);
                 return false;
@@ -898,7 +898,7 @@ namespace SwDownload
             }
             catch (Exception theException)
             {
-                SwDownloadErrCode = 1166;
+                SwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_UPDATE_TEST_RUN_PROCESS;
                 Verify_Error_Type(needSelectADBDevice);
                 UpdateDebugWindow("Error encounter: " + theException.Message);
             }
