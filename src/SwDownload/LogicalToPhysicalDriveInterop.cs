@@ -6,7 +6,7 @@ namespace SwDownload
     class LogicalToPhysicalDriveInterop
     {
         public const uint OPEN_EXISTING = 3;
-        public const uint INVALID_HANDLE_VALUE = (0);
+        public const uint INVALID_HANDLE_VALUE = 0;
         public const int IOCTL_STORAGE_GET_DEVICE_NUMBER = 0x002D1080;
 
         private struct STORAGE_DEVICE_NUMBER
