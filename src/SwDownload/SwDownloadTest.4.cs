@@ -390,8 +390,8 @@ namespace SwDownload
 
             try
             {
-                // Up to 20 attempts with 1000 passed as the wait, going by the parameter order; if
-                // the phone is not found the test fails before any counters are reset.
+                // Up to 20 tries, 1000 ms apart; if the phone is not found the test fails before any
+                // counters are reset.
                 if (VerifyPhoneConnect(20, 1000) == false) return false;
                 
                 totalNumOfFiles = 0;
@@ -757,19 +757,19 @@ namespace SwDownload
                 List<string> sImageFilesToDownload                  = null;
                 // A NULL partition type means the rawprogram file could not be classified, so
                 // nothing is hashed.
-                RawProgramParser.RawProgram.PARTITION_TYPE proType  = rp.GetPartitionType();
-                if (proType == RawProgramParser.RawProgram.PARTITION_TYPE.PARTITION_TYPE_NULL)
+                RawProgramParser.RawProgram.PARTITION_TYPE partitionType = rp.GetPartitionType();
+                if (partitionType == RawProgramParser.RawProgram.PARTITION_TYPE.PARTITION_TYPE_NULL)
                 {
                     throw new Exception("Invalid Partition Type");
                 }
 
-                if (proType == RawProgramParser.RawProgram.PARTITION_TYPE.PARTITION_TYPE_EMMC)
+                if (partitionType == RawProgramParser.RawProgram.PARTITION_TYPE.PARTITION_TYPE_EMMC)
                 {
                     rp.GetFileNames(out sImageFilesToDownload);
                 }
                 else
                 {
-                    rp.GetNANDFileNames(out sImageFilesToDownload, proType);
+                    rp.GetNANDFileNames(out sImageFilesToDownload, partitionType);
                 }
 
                 string sRawProgramFileDirectory = Path.GetDirectoryName(strRawProgramFilePath);
@@ -781,7 +781,7 @@ namespace SwDownload
                 {
                     string strSHA256HashTotalBytes = "";
                     // Each image path is relative to the rawprogram file's own folder, not the
-                    // build folder; 512 and the two zeros are passed as they stand.
+                    // build folder.
                     phone.QPHONEMS_HashFileSHA256(Path.Combine(sRawProgramFileDirectory, strImageFileName), 512, 0, 0, ref strSHA256HashTotalBytes);                    
 
                     XmlElement msgSHA256ComputeElementNode       = xmlDoc.CreateElement("getsha256digest");                    
@@ -845,8 +845,6 @@ namespace SwDownload
                 Phone.SWDL_UserPartitionHashList fileHashList = new Phone.SWDL_UserPartitionHashList();                
                 fileHashList.iNumOfFileHashEntry              = 0;
                 fileHashList.pFileHashList                    = new Phone.SWDL_UserPartitionHash[MAX_IMAGE_DIGEST_ENTRY];
-                // This value is computed but not read later in this method.
-                string rawprogramfiledir                      = Path.GetDirectoryName(digestfile);
                 XmlDocument xmlDoc                           = new XmlDocument();
                 // Clearing the resolver stops Load from fetching external entities or DTDs named
                 // in the digest file.

@@ -79,7 +79,7 @@ namespace SwDownload
                dirName = System.IO.Path.GetDirectoryName(rawprogramfile1);
                if (dirName.Length == 0)
                {
-                  // If path is not absolute, assume it is in buildDBprefix
+                  // If path is not absolute, assume it is in buildPath
                   rawprogramfile1 = System.IO.Path.Combine(buildPath, rawprogramfile1);
                   if (!File.Exists(rawprogramfile1))
                   {
@@ -96,7 +96,7 @@ namespace SwDownload
                dirName = System.IO.Path.GetDirectoryName(patchfile1);
                if (dirName.Length == 0)
                {
-                  // If path is not absolute, assume it is in buildDBprefix
+                  // If path is not absolute, assume it is in buildPath
                   patchfile1 = System.IO.Path.Combine(buildPath, patchfile1);
                   if (!File.Exists(patchfile1))
                   {
@@ -113,7 +113,7 @@ namespace SwDownload
                dirName = System.IO.Path.GetDirectoryName(rawprogramfile2);
                if (dirName.Length == 0)
                {
-                  // If path is not absolute, assume it is in buildDBprefix
+                  // If path is not absolute, assume it is in buildPath
                   rawprogramfile2 = System.IO.Path.Combine(buildPath, rawprogramfile2);
                   if (!File.Exists(rawprogramfile2))
                   {
@@ -130,7 +130,7 @@ namespace SwDownload
                dirName = System.IO.Path.GetDirectoryName(patchfile2);
                if (dirName.Length == 0)
                {
-                  // If path is not absolute, assume it is in buildDBprefix
+                  // If path is not absolute, assume it is in buildPath
                   patchfile2 = System.IO.Path.Combine(buildPath, patchfile2);
                   if (!File.Exists(patchfile2))
                   {
@@ -147,7 +147,7 @@ namespace SwDownload
                dirName = System.IO.Path.GetDirectoryName(rawprogramfile3);
                if (dirName.Length == 0)
                {
-                  // If path is not absolute, assume it is in buildDBprefix
+                  // If path is not absolute, assume it is in buildPath
                   rawprogramfile3 = System.IO.Path.Combine(buildPath, rawprogramfile3);
                   if (!File.Exists(rawprogramfile3))
                   {
@@ -164,7 +164,7 @@ namespace SwDownload
                dirName = System.IO.Path.GetDirectoryName(patchfile3);
                if (dirName.Length == 0)
                {
-                  // If path is not absolute, assume it is in buildDBprefix
+                  // If path is not absolute, assume it is in buildPath
                   patchfile3 = System.IO.Path.Combine(buildPath, patchfile3);
                   if (!File.Exists(patchfile3))
                   {
@@ -181,7 +181,7 @@ namespace SwDownload
                dirName = System.IO.Path.GetDirectoryName(rawprogramfile4);
                if (dirName.Length == 0)
                {
-                  // If path is not absolute, assume it is in buildDBprefix
+                  // If path is not absolute, assume it is in buildPath
                   rawprogramfile4 = System.IO.Path.Combine(buildPath, rawprogramfile4);
                   if (!File.Exists(rawprogramfile4))
                   {
@@ -198,7 +198,7 @@ namespace SwDownload
                dirName = System.IO.Path.GetDirectoryName(patchfile4);
                if (dirName.Length == 0)
                {
-                  // If path is not absolute, assume it is in buildDBprefix
+                  // If path is not absolute, assume it is in buildPath
                   patchfile4 = System.IO.Path.Combine(buildPath, patchfile4);
                   if (!File.Exists(patchfile4))
                   {
@@ -215,7 +215,7 @@ namespace SwDownload
                dirName = System.IO.Path.GetDirectoryName(rawprogramfile5);
                if (dirName.Length == 0)
                {
-                  // If path is not absolute, assume it is in buildDBprefix
+                  // If path is not absolute, assume it is in buildPath
                   rawprogramfile5 = System.IO.Path.Combine(buildPath, rawprogramfile5);
                   if (!File.Exists(rawprogramfile5))
                   {
@@ -232,7 +232,7 @@ namespace SwDownload
                dirName = System.IO.Path.GetDirectoryName(patchfile5);
                if (dirName.Length == 0)
                {
-                  // If path is not absolute, assume it is in buildDBprefix
+                  // If path is not absolute, assume it is in buildPath
                   patchfile5 = System.IO.Path.Combine(buildPath, patchfile5);
                   if (!File.Exists(patchfile5))
                   {
@@ -249,7 +249,7 @@ namespace SwDownload
                dirName = System.IO.Path.GetDirectoryName(rawprogramfile6);
                if (dirName.Length == 0)
                {
-                  // If path is not absolute, assume it is in buildDBprefix
+                  // If path is not absolute, assume it is in buildPath
                   rawprogramfile6 = System.IO.Path.Combine(buildPath, rawprogramfile6);
                   if (!File.Exists(rawprogramfile6))
                   {
@@ -266,7 +266,7 @@ namespace SwDownload
                dirName = System.IO.Path.GetDirectoryName(patchfile6);
                if (dirName.Length == 0)
                {
-                  // If path is not absolute, assume it is in buildDBprefix
+                  // If path is not absolute, assume it is in buildPath
                   patchfile6 = System.IO.Path.Combine(buildPath, patchfile6);
                   if (!File.Exists(patchfile6))
                   {
@@ -283,7 +283,7 @@ namespace SwDownload
                dirName = System.IO.Path.GetDirectoryName(rawprogramfile7);
                if (dirName.Length == 0)
                {
-                  // If path is not absolute, assume it is in buildDBprefix
+                  // If path is not absolute, assume it is in buildPath
                   rawprogramfile7 = System.IO.Path.Combine(buildPath, rawprogramfile7);
                   if (!File.Exists(rawprogramfile7))
                   {
@@ -300,7 +300,7 @@ namespace SwDownload
                dirName = System.IO.Path.GetDirectoryName(patchfile7);
                if (dirName.Length == 0)
                {
-                  // If path is not absolute, assume it is in buildDBprefix
+                  // If path is not absolute, assume it is in buildPath
                   patchfile7 = System.IO.Path.Combine(buildPath, patchfile7);
                   if (!File.Exists(patchfile7))
                   {
@@ -317,7 +317,7 @@ namespace SwDownload
                dirName = System.IO.Path.GetDirectoryName(rawprogramfile8);
                if (dirName.Length == 0)
                {
-                  // If path is not absolute, assume it is in buildDBprefix
+                  // If path is not absolute, assume it is in buildPath
                   rawprogramfile8 = System.IO.Path.Combine(buildPath, rawprogramfile8);
                   if (!File.Exists(rawprogramfile8))
                   {
@@ -334,7 +334,7 @@ namespace SwDownload
                dirName = System.IO.Path.GetDirectoryName(patchfile8);
                if (dirName.Length == 0)
                {
-                  // If path is not absolute, assume it is in buildDBprefix
+                  // If path is not absolute, assume it is in buildPath
                   patchfile8 = System.IO.Path.Combine(buildPath, patchfile8);
                   if (!File.Exists(patchfile8))
                   {
@@ -351,7 +351,7 @@ namespace SwDownload
                dirName = System.IO.Path.GetDirectoryName(rawprogramfile9);
                if (dirName.Length == 0)
                {
-                  // If path is not absolute, assume it is in buildDBprefix
+                  // If path is not absolute, assume it is in buildPath
                   rawprogramfile9 = System.IO.Path.Combine(buildPath, rawprogramfile9);
                   if (!File.Exists(rawprogramfile9))
                   {
@@ -368,7 +368,7 @@ namespace SwDownload
                dirName = System.IO.Path.GetDirectoryName(patchfile9);
                if (dirName.Length == 0)
                {
-                  // If path is not absolute, assume it is in buildDBprefix
+                  // If path is not absolute, assume it is in buildPath
                   patchfile9 = System.IO.Path.Combine(buildPath, patchfile9);
                   if (!File.Exists(patchfile9))
                   {
@@ -385,7 +385,7 @@ namespace SwDownload
                dirName = System.IO.Path.GetDirectoryName(rawprogramfile10);
                if (dirName.Length == 0)
                {
-                  // If path is not absolute, assume it is in buildDBprefix
+                  // If path is not absolute, assume it is in buildPath
                   rawprogramfile10 = System.IO.Path.Combine(buildPath, rawprogramfile10);
                   if (!File.Exists(rawprogramfile10))
                   {
@@ -402,7 +402,7 @@ namespace SwDownload
                dirName = System.IO.Path.GetDirectoryName(patchfile10);
                if (dirName.Length == 0)
                {
-                  // If path is not absolute, assume it is in buildDBprefix
+                  // If path is not absolute, assume it is in buildPath
                   patchfile10 = System.IO.Path.Combine(buildPath, patchfile10);
                   if (!File.Exists(patchfile10))
                   {
@@ -434,7 +434,7 @@ namespace SwDownload
       }
       #endregion
 
-      #region QPHONEMS_UploadEmmcMetaBuildConten_FireHoset
+      #region QPHONEMS_UploadEmmcMetaBuildContent_FireHose
       /// <summary>
       /// Parses a build content file and uploads the rawprogram, patch and search files it lists
       /// for the given flavor and storage type.
@@ -471,7 +471,7 @@ namespace SwDownload
             dirName = System.IO.Path.GetDirectoryName(contentXML);
             if (dirName.Length == 0)
             {
-               // If path is not absolute, assume it is in buildDBprefix
+               // If path is not absolute, assume it is in buildPath
                contentXML = System.IO.Path.Combine(buildPath, contentXML);
                if (!File.Exists(contentXML))
                {
@@ -607,7 +607,7 @@ namespace SwDownload
             // before contacting the phone.
             if (dirName.Length == 0)
             {
-               // If path is not absolute, assume it is in buildDBprefix
+               // If path is not absolute, assume it is in buildPath
                digestTableToSign = System.IO.Path.Combine(buildPath, digestTableToSign);
             }
             if (File.Exists(digestTableToSign) == false)
@@ -624,7 +624,7 @@ namespace SwDownload
                dirName = System.IO.Path.GetDirectoryName(chainedDigestTable);
                if (dirName.Length == 0)
                {
-                  // If path is not absolute, assume it is in buildDBprefix
+                  // If path is not absolute, assume it is in buildPath
                   chainedDigestTable = System.IO.Path.Combine(buildPath, chainedDigestTable);
                }
 
@@ -669,7 +669,7 @@ namespace SwDownload
             dirName = System.IO.Path.GetDirectoryName(commandXml);
             if (dirName.Length == 0)
             {
-               // If path is not absolute, assume it is in buildDBprefix
+               // If path is not absolute, assume it is in buildPath
                commandXml = System.IO.Path.Combine(buildPath, commandXml);
             }
             if (File.Exists(commandXml) == false)
@@ -713,7 +713,7 @@ namespace SwDownload
             dirName = System.IO.Path.GetDirectoryName(digestTableToSign);
             if (dirName.Length == 0)
             {
-               // If path is not absolute, assume it is in buildDBprefix
+               // If path is not absolute, assume it is in buildPath
                digestTableToSign = System.IO.Path.Combine(buildPath, digestTableToSign);
                // After joining, dirName is recomputed so the directory check below tests the build
                // folder rather than an empty string.
@@ -727,7 +727,7 @@ namespace SwDownload
             dirName = System.IO.Path.GetDirectoryName(chainedDigestTable);
             if (dirName.Length == 0)
             {
-               // If path is not absolute, assume it is in buildDBprefix
+               // If path is not absolute, assume it is in buildPath
                chainedDigestTable = System.IO.Path.Combine(buildPath, chainedDigestTable);
                dirName = System.IO.Path.GetDirectoryName(digestTableToSign);
             }
@@ -760,11 +760,11 @@ namespace SwDownload
             {
                // Plain read-data validation is code 1. Code 0 disables it in all three validation
                // tests.
-               phone.QPHONEMS_EnableReadDataValidation_FireHose(1);
+               phone.QPHONEMS_EnableReadDataValidation_FireHose((byte)ReadbackMode.ALWAYS_EXTERNAL_READ_BACK);
             }
             else
             {
-               phone.QPHONEMS_EnableReadDataValidation_FireHose(0);
+               phone.QPHONEMS_EnableReadDataValidation_FireHose((byte)ReadbackMode.NO_READ_BACK);
             }
 
             UpdateDebugWindow("\r\n Read data validation in Firehose set successfully");
@@ -790,11 +790,11 @@ namespace SwDownload
             if (enabled)
             {
                // This test shares the same phone call, with code 4 for the SHA256 data variant.
-               phone.QPHONEMS_EnableReadDataValidation_FireHose(4);
+               phone.QPHONEMS_EnableReadDataValidation_FireHose((byte)ReadbackMode.ALWAYS_EXTERNAL_READ_BACK_WITH_SHA256_CHECK);
             }
             else
             {
-               phone.QPHONEMS_EnableReadDataValidation_FireHose(0);
+               phone.QPHONEMS_EnableReadDataValidation_FireHose((byte)ReadbackMode.NO_READ_BACK);
             }
             UpdateDebugWindow("\r\n Read data validation in Firehose set successfully");
             return true;
@@ -819,11 +819,11 @@ namespace SwDownload
             if (enabled)
             {
                // Code 3 selects SHA256-only validation through the same call.
-               phone.QPHONEMS_EnableReadDataValidation_FireHose(3);
+               phone.QPHONEMS_EnableReadDataValidation_FireHose((byte)ReadbackMode.ALWAYS_EXTERNAL_SHA256_READ_BACK);
             }
             else
             {
-               phone.QPHONEMS_EnableReadDataValidation_FireHose(0);
+               phone.QPHONEMS_EnableReadDataValidation_FireHose((byte)ReadbackMode.NO_READ_BACK);
             }
 
             UpdateDebugWindow("\r\n Read data validation in Firehose set successfully");
