@@ -184,50 +184,40 @@ namespace SwDownload
         private string FHLoaderBootAndResetArgument(UInt32 bootpartition, Boolean resetphone)
         {
             string serial_port = "\\\\.\\COM" + PortNumber.ToString();
-            string fhl_Arg = "";
             fhlCmdGen.SetBootAndResetArgument(serial_port, resetphone, bootpartition);
-            fhl_Arg = fhlCmdGen.GenFHLoaderArg();
-            return fhl_Arg;
+            return fhlCmdGen.GenFHLoaderArg();
         }
 
         /* Generate command line argument with user-selected options */
         private string FHLoaderBootPartitionArgument(UInt32 bootpartition)
         {
             string serial_port = "\\\\.\\COM" + PortNumber.ToString();
-            string fhl_Arg = "";
             fhlCmdGen.SetBootPartitionArgument(serial_port, bootpartition);
-            fhl_Arg = fhlCmdGen.GenFHLoaderArg();
-            return fhl_Arg;
+            return fhlCmdGen.GenFHLoaderArg();
         }
 
         /* Generate command line argument with user-selected options */
         private string FHLoaderResetArgument(Boolean resetphone)
         {
             string serial_port = "\\\\.\\COM" + PortNumber.ToString();
-            string fhl_Arg = "";
             fhlCmdGen.SetResetArgument(serial_port, resetphone);
-            fhl_Arg = fhlCmdGen.GenFHLoaderArg();
-            return fhl_Arg;
+            return fhlCmdGen.GenFHLoaderArg();
         }
 
         /* Generate command line argument with user-selected options */
         private string FHLoaderNopArgument()
         {
             string serial_port = "\\\\.\\COM" + PortNumber.ToString();
-            string fhl_Arg = "";
             fhlCmdGen.SetNopArgument(serial_port, true);
-            fhl_Arg = fhlCmdGen.GenFHLoaderArg();
-            return fhl_Arg;
+            return fhlCmdGen.GenFHLoaderArg();
         }
 
         /* Generate command line argument with user-selected options */
         private string FHLoaderSendImageArgument(string image, string dir, UInt32 startSector)
         {
             string serial_port = "\\\\.\\COM" + PortNumber.ToString();
-            string fhl_Arg = "";
             fhlCmdGen.SetSendImageArgument(serial_port, image, dir, startSector);
-            fhl_Arg = fhlCmdGen.GenFHLoaderArg();
-            return fhl_Arg;
+            return fhlCmdGen.GenFHLoaderArg();
         }
 
         /// <summary>
@@ -522,7 +512,6 @@ namespace SwDownload
                 if (strContentXmlFile != null)
                 {
                     dir = Path.GetDirectoryName(strContentXmlFile);
-                    string contentxmlname = Path.GetFileName(strContentXmlFile);
                 }
 
                 // The full content path is passed, not just the file name, so an empty path fails
@@ -550,7 +539,6 @@ namespace SwDownload
                 if (strContentXmlFile != null)
                 {
                     dir = Path.GetDirectoryName(strContentXmlFile);
-                    string contentxmlname = Path.GetFileName(strContentXmlFile);
                 }
 
                 RunProcess(FHLoaderGenMetaBuildDwlArgument(strContentXmlFile, dir, strProductFlavor));
@@ -571,7 +559,6 @@ namespace SwDownload
                 if (strContentXmlFile != null)
                 {
                     dir = Path.GetDirectoryName(strContentXmlFile);
-                    string contentxmlname = Path.GetFileName(strContentXmlFile);
                 }
                 RunProcess(FHLoaderGenFlattenArgument(strContentXmlFile, dir, strProductFlavor, strStorageType, localDirectoryLocation));
                 UpdateLog("Progression", "100");
@@ -593,14 +580,14 @@ namespace SwDownload
                 /* Load the read-back and golden digest files into dictionaries */
                 List<string> downloadedDigestPerFileList = new List<string>();
                 downloadedDigestPerFileList.Add(readDigestPerFile);
-                Dictionary<string, string> downloadedDigestPerFile_List = LoadDigestPerFile(downloadedDigestPerFileList);
-                Dictionary<string, string> goldenDigestPerFile_List = LoadDigestPerFile(goldenDigestPerFileList);
+                Dictionary<string, string> downloadedDigestPerFileDict = LoadDigestPerFile(downloadedDigestPerFileList);
+                Dictionary<string, string> goldenDigestPerFileDict = LoadDigestPerFile(goldenDigestPerFileList);
 
-                foreach(string downloaded_File_name in downloadedDigestPerFile_List.Keys)
+                foreach(string downloaded_File_name in downloadedDigestPerFileDict.Keys)
                 {
-                    if(goldenDigestPerFile_List.ContainsKey(downloaded_File_name) == false)
+                    if(goldenDigestPerFileDict.ContainsKey(downloaded_File_name) == false)
                         throw new Exception("File name not found in digest per file");
-                    if(goldenDigestPerFile_List[downloaded_File_name] != downloadedDigestPerFile_List[downloaded_File_name])
+                    if(goldenDigestPerFileDict[downloaded_File_name] != downloadedDigestPerFileDict[downloaded_File_name])
                         throw new Exception(downloaded_File_name+":Digest mismatch");
                 }
                 UpdateLog(this, "Validation Succeded");
@@ -619,23 +606,23 @@ namespace SwDownload
             try
             {
                 Dictionary<string, string> digestPerFileDict = new Dictionary<string, string>();
-                foreach (string digestperfiledir in DigestPerFileList)
+                foreach (string digestperfilepath in DigestPerFileList)
                 {
                     // Opened with the system ANSI code page, and closed even when a line throws.
-                    using (StreamReader sr = new StreamReader(digestperfiledir, System.Text.Encoding.Default))
+                    using (StreamReader sr = new StreamReader(digestperfilepath, System.Text.Encoding.Default))
                     {
                         // Get signature from digestperfile.digest
                         string line;
                         while ((line = sr.ReadLine()) != null)
                         {
                             // Remove '
-                            string temp_Key1 = line.Substring(1, line.LastIndexOf('\'') - 1);
+                            string fileKey = line.Substring(1, line.LastIndexOf('\'') - 1);
                             // Remove path
-                            temp_Key1 = Path.GetFileName(temp_Key1);
-                            temp_Key1 += line.Substring(line.LastIndexOf('\'') + 1, line.LastIndexOf(')') - line.LastIndexOf('\''));
+                            fileKey = Path.GetFileName(fileKey);
+                            fileKey += line.Substring(line.LastIndexOf('\'') + 1, line.LastIndexOf(')') - line.LastIndexOf('\''));
                             // Remove ) and space, make it upper case
-                            string temp_Key2 = line.Substring(line.LastIndexOf(')') + 2, 64).ToUpper();
-                            digestPerFileDict.Add(temp_Key1, temp_Key2);
+                            string digest = line.Substring(line.LastIndexOf(')') + 2, 64).ToUpper();
+                            digestPerFileDict.Add(fileKey, digest);
                         }
                     }
                 }

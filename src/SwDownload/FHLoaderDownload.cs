@@ -270,9 +270,9 @@ namespace SwDownload
                 }
                 // A name with no directory part is taken relative to the build directory; any path
                 // with a directory part, relative or absolute, is used as given.
-                string XmlFileWithDirectory = Path.GetDirectoryName(XmlFile);
+                string XmlFileDirectory = Path.GetDirectoryName(XmlFile);
 
-                if (XmlFileWithDirectory.Length == 0)
+                if (XmlFileDirectory.Length == 0)
                 {
                     XmlFile = Path.Combine(CurrentBuildDir, XmlFile);
                 }
@@ -337,7 +337,7 @@ namespace SwDownload
                     DigestPath = ITEM;
                     if (DigestPathWithoutFileName.Length == 0)
                     {
-                        DigestPath = Path.Combine(CurrentBuildDir, @DigestPath);
+                        DigestPath = Path.Combine(CurrentBuildDir, DigestPath);
                     }
                     if (!File.Exists(DigestPath))
                     {
@@ -635,9 +635,9 @@ namespace SwDownload
                 // A bare file name is resolved against the build directory; the digest output
                 // directory is passed through as given, and per its parameter description an empty
                 // value places the digest next to the rawprogram file.
-                string RawprogramfileWithDirectory = Path.GetDirectoryName(RawprogramFile);
+                string RawprogramFileDirectory = Path.GetDirectoryName(RawprogramFile);
 
-                if (RawprogramfileWithDirectory.Length == 0)
+                if (RawprogramFileDirectory.Length == 0)
                 {
                     RawprogramFile = Path.Combine(CurrentBuildDir, RawprogramFile);
                 }
@@ -691,9 +691,9 @@ namespace SwDownload
                 }
                 // Only the contents file path is resolved against the build directory;
                 // LocalDirectoryLocation is passed to the loader unchanged.
-                string ContentXmlFileWithDiectory = Path.GetDirectoryName(ContentXmlFile);
+                string ContentXmlFileDirectory = Path.GetDirectoryName(ContentXmlFile);
 
-                if (ContentXmlFileWithDiectory.Length == 0)
+                if (ContentXmlFileDirectory.Length == 0)
                 {
                     ContentXmlFile = Path.Combine(CurrentBuildDir, ContentXmlFile);
                 }
@@ -748,9 +748,9 @@ namespace SwDownload
 
                 // A bare contents file name is resolved against the build directory before the
                 // existence check.
-                string ContentXmlFileWithDirectory = Path.GetDirectoryName(ContentXmlFile);
+                string ContentXmlFileDirectory = Path.GetDirectoryName(ContentXmlFile);
 
-                if (ContentXmlFileWithDirectory.Length == 0)
+                if (ContentXmlFileDirectory.Length == 0)
                 {
                     ContentXmlFile = Path.Combine(CurrentBuildDir, ContentXmlFile);
                 }
@@ -793,7 +793,7 @@ namespace SwDownload
             fhl = this.fhl;
 
             UpdateDebugWindow("------------------------FHLoader_Empty------------------------\r\n");
-            bool flag = false;
+            bool mutexHeld = false;
             try
             {
                 string EmptyFile;
@@ -823,10 +823,10 @@ namespace SwDownload
                 multiple threads running multiple tasks, the synchronization below should be kept.
                  */
                 emptyfile_mutex.WaitOne();
-                // The flag records ownership of the mutex so the finally block releases it exactly
+                // mutexHeld records ownership of the mutex so the finally block releases it exactly
                 // once; it is cleared right after the explicit release so a later failure in the
                 // send does not release a mutex this thread no longer owns.
-                flag = true;
+                mutexHeld = true;
 
                 // An existing file is reused rather than rewritten; it is still checked below for
                 // size and content, so a truncated or wrong-pattern file with the same name makes
@@ -838,10 +838,10 @@ namespace SwDownload
                     {
                         // One sector-sized buffer is filled once and written numPartitionSectors
                         // times; for example 256 sectors of 512 bytes give a 131072-byte file.
-                        byte[] cache = new byte[(long)sectorSizeInBytes];
+                        byte[] sectorPattern = new byte[sectorSizeInBytes];
                         if (patten == EMPTY_PATTEN.EMPTY_PATTEN_ALL_0)
                         {
-                            Array.Clear(cache, 0, (int)sectorSizeInBytes);
+                            Array.Clear(sectorPattern, 0, (int)sectorSizeInBytes);
                         }
                         else
                         {
@@ -849,12 +849,12 @@ namespace SwDownload
                             // native runtime, giving the all-ones pattern; zero needs no call
                             // because new arrays are already zeroed, and the Clear above is only
                             // explicit.
-                            memset(cache, 0xFF, (int)sectorSizeInBytes);
+                            memset(sectorPattern, 0xFF, (int)sectorSizeInBytes);
                         }
 
                         for (uint count = 0; count < numPartitionSectors; count++)
                         {
-                            fs.Write(cache, 0, (int)sectorSizeInBytes);
+                            fs.Write(sectorPattern, 0, (int)sectorSizeInBytes);
                         }
 
                         fs.Close();
@@ -872,29 +872,29 @@ namespace SwDownload
                         throw new Exception("empty section file size is not correct");
                     }
 
-                    // cache_2 holds the reference sector pattern that every sector read back from
-                    // the file must match byte for byte.
-                    byte[] cache_2 = new byte[(long)sectorSizeInBytes];
+                    // expectedSector holds the reference sector pattern that every sector read back
+                    // from the file must match byte for byte.
+                    byte[] expectedSector = new byte[sectorSizeInBytes];
                     if (patten == EMPTY_PATTEN.EMPTY_PATTEN_ALL_0)
                     {
-                        Array.Clear(cache_2, 0, (int)sectorSizeInBytes);
+                        Array.Clear(expectedSector, 0, (int)sectorSizeInBytes);
                     }
                     else
                     {
-                        memset(cache_2, 0xFF, (int)sectorSizeInBytes);
+                        memset(expectedSector, 0xFF, (int)sectorSizeInBytes);
                     }
 
-                    byte[] cache_3 = new byte[(long)sectorSizeInBytes];
+                    byte[] readSector = new byte[sectorSizeInBytes];
 
                     for (uint index = 0; index < numPartitionSectors; index++)
                     {
                         // Each read is expected to return a full sector; the length check above
                         // guarantees the file holds exactly numPartitionSectors full sectors.
-                        rs.Read(cache_3, 0, (int)sectorSizeInBytes);
+                        rs.Read(readSector, 0, (int)sectorSizeInBytes);
                         // memcmp compares sectorSizeInBytes bytes of the sector just read against
                         // the reference pattern; any difference names the sector index in the
                         // failure message.
-                        if (memcmp(cache_3, cache_2, new UIntPtr(sectorSizeInBytes)) != 0)
+                        if (memcmp(readSector, expectedSector, new UIntPtr(sectorSizeInBytes)) != 0)
                         {
                             throw new Exception("empty section file data is not valid index " + index.ToString());
                         }
@@ -906,7 +906,7 @@ namespace SwDownload
                 // phone does not block other steps; the file is only read from here on, and other
                 // holders never rewrite a file that already exists.
                 emptyfile_mutex.ReleaseMutex();
-                flag = false;
+                mutexHeld = false;
                 // startSector is passed through unchanged and tells the flashing tool where on the
                 // device the image begins.
                 fhl.FHLoaderSendImage(EmptyFile, startSector);
@@ -917,7 +917,7 @@ namespace SwDownload
                 UpdateDebugWindow(e.Message);
                 return false;
             }
-            finally { if (flag) emptyfile_mutex.ReleaseMutex(); }
+            finally { if (mutexHeld) emptyfile_mutex.ReleaseMutex(); }
         }
     }
 }

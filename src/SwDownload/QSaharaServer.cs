@@ -21,8 +21,7 @@ namespace SwDownload
         {
             // The image is passed as "13:<path>", quoted so paths with spaces survive. The path is
             // not escaped, so a path containing a quote breaks the argument.
-            string qsaharaserver_Arg = "-p \\\\.\\COM" + PortNumber.ToString() + " -s \"13:" + armPrgPath + "\"";
-            return qsaharaserver_Arg;
+            return "-p \\\\.\\COM" + PortNumber.ToString() + " -s \"13:" + armPrgPath + "\"";
         }
 
         public void QSaharaServerDownloadArmPrg(string armPrgPath)

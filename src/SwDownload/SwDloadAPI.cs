@@ -70,8 +70,8 @@ namespace SwDownload
         bool Simulate = false;
         bool SkipPatch = false;
         bool SendNop = false;
-        uint BootPartition = 0xFFFFFFFF;
-        uint StartSector = 0xFFFFFFFF;
+        uint BootPartition = UInt32.MaxValue;
+        uint StartSector = UInt32.MaxValue;
         string SendImage = "";
 
         bool ConvertProgramToRead = true;
