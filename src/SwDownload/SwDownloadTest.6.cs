@@ -297,18 +297,18 @@ namespace SwDownload
             UpdateDebugWindow("--------------------------QPHONEMS_SelectBuildPathByStorageSize_FireHose----------------------------\r\n");
             try
             {
-                string referenceText = "";
-                phone.QPHONEMS_FireHoseGetStorageInfo(physicalPartitionNumber.ToString(), ref referenceText);
+                string storageInfo = "";
+                phone.QPHONEMS_FireHoseGetStorageInfo(physicalPartitionNumber.ToString(), ref storageInfo);
 
                 // The reply must begin with the sector count and also contain the sector size.
                 // Anything else is treated as unreadable information.
-                if (referenceText.StartsWith("num_partition_sectors=") && referenceText.Contains("SECTOR_SIZE_IN_BYTES="))
+                if (storageInfo.StartsWith("num_partition_sectors=") && storageInfo.Contains("SECTOR_SIZE_IN_BYTES="))
                 {
                     string selectedPath = "";
                     ulong num_partition_sectors = 0;
                     ulong SECTOR_SIZE_IN_BYTES = 0;
 
-                    string[] parts = referenceText.Split('\n');
+                    string[] parts = storageInfo.Split('\n');
                     foreach (string item in parts)
                     {
                         if (item.StartsWith("num_partition_sectors="))
@@ -360,7 +360,7 @@ namespace SwDownload
                 }
                 else
                 {
-                    throw new Exception("Invalid Information" + referenceText);
+                    throw new Exception("Invalid Information" + storageInfo);
                 }
             }
             catch (Exception ex)

@@ -24,8 +24,8 @@ namespace SwDownload
         [QTMTest(Description = "Test expects a non QPST connection.")]
         public bool QPHONEMS_UploadQcnFileToPhone(string qcnFile, bool enableDebugMessages, SelectOption addPortNumToFile, SelectOption addSnToFile, SelectOption addDefaultSnIfSnNotAvailable, SelectOption addPanelNumber, out int resultCode, out string codeStringVal, out string callBackLog)
         {
-            int startItem = 0;
-            int endItem = -1;
+            int numNvItemsLoaded = 0;
+            int resultVal = -1;
             resultCode = 0;
             callBackLog = "";
             codeStringVal = "";
@@ -59,7 +59,7 @@ namespace SwDownload
 
                     if (dutIndex.Length > 0)
                     {
-                        fileName = fileName.Insert(fileName.IndexOf('.'), dutIndex.ToString());
+                        fileName = fileName.Insert(fileName.IndexOf('.'), dutIndex);
                         qcnFile = Path.Combine(dirName, fileName);
                         UpdateDebugWindow("Added the Panel (DUT_INDEX): " + qcnFile);
                     }
@@ -104,9 +104,9 @@ namespace SwDownload
                 if (enableDebugMessages)
                     phone.EnableQcnNvItemCallBacks();
 
-                // endItem starts at -1 and is passed by reference to both library calls; its
+                // resultVal starts at -1 and is passed by reference to both library calls; its
                 // latest value becomes resultCode on failure.
-                phone.LoadNVsFromQCN(qcnFile, ref startItem, ref endItem);
+                phone.LoadNVsFromQCN(qcnFile, ref numNvItemsLoaded, ref resultVal);
                 // The write is attempted at most MAX_EMMC_USER_PARTITION_ENTRY times, with a 500
                 // ms pause and a log line after each failure.
                 int tries = MAX_EMMC_USER_PARTITION_ENTRY;
@@ -116,7 +116,7 @@ namespace SwDownload
                     tries--;
                     try
                     {
-                        phone.NV_WriteNVsToMobile(ref endItem);
+                        phone.NV_WriteNVsToMobile(ref resultVal);
                         bWriteSuccess = true;
                     }
                     catch (Exception err)
@@ -139,8 +139,8 @@ namespace SwDownload
             catch (Exception e)
             {
                 // resultCode is -1 when the failure came before the library calls, for example a
-                // missing file; otherwise it is whatever endItem those calls left.
-                resultCode = endItem;
+                // missing file; otherwise it is whatever resultVal those calls left.
+                resultCode = resultVal;
                 codeStringVal = e.Message;
                 Verify_Error_Type(bRetVal);
                 UpdateDebugWindow(e.Message);
@@ -257,7 +257,7 @@ namespace SwDownload
 
                     if (dutIndex.Length > 0)
                     {
-                        fileName = fileName.Insert(fileName.IndexOf('.'), dutIndex.ToString());
+                        fileName = fileName.Insert(fileName.IndexOf('.'), dutIndex);
                         targetFileLocation = Path.Combine(dirName, fileName);
                         UpdateDebugWindow("Added the Panel (DUT_INDEX): " + targetFileLocation);
                     }
@@ -662,9 +662,8 @@ namespace SwDownload
             UpdateDebugWindow("------------------------Util_LogicalDriveToPhysicalDrive------------------------\r\n");
             try
             {
-                string logicalToken = token;
-                UpdateDebugWindow("Setting the token to be " + logicalToken);
-                phone.QPHONEMS_SetFactoryToken(logicalToken);
+                UpdateDebugWindow("Setting the token to be " + token);
+                phone.QPHONEMS_SetFactoryToken(token);
                 return true;
             }
             catch (Exception e)
@@ -802,12 +801,11 @@ namespace SwDownload
 
                 for (int i = 0; i < filesToDownload.Length; i++)
                 {
-                    flashCommandType = filesToDownload[i];
                     // The partition is the text before the first dot, compared in lower case, so
                     // "System.img" and "system.ext4.img" both map to system. A name with no dot,
                     // including an empty entry from ",,", makes IndexOf return -1 and Substring
                     // throw, which ends the whole run with false.
-                    flashCommandType = filesToDownload[i].Substring(0, (filesToDownload[i].IndexOf('.')));
+                    flashCommandType = filesToDownload[i].Substring(0, filesToDownload[i].IndexOf('.'));
                     flashCommandType = flashCommandType.ToLower();
 
                     if (flashCommandType.CompareTo("boot") == 0)
@@ -967,10 +965,9 @@ namespace SwDownload
 
                 for (int i = 0; i < filesToDownload.Length; i++)
                 {
-                    flashCommandType = filesToDownload[i];
                     // Text before the first dot, lower-cased, picks the partition; a name with no
                     // dot or an empty entry makes Substring throw and the method return false.
-                    flashCommandType = filesToDownload[i].Substring(0, (filesToDownload[i].IndexOf('.')));
+                    flashCommandType = filesToDownload[i].Substring(0, filesToDownload[i].IndexOf('.'));
                     flashCommandType = flashCommandType.ToLower();
 
                     if (flashCommandType.CompareTo("boot") == 0)
