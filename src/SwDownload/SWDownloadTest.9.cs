@@ -242,7 +242,7 @@ namespace SwDownload
                             // For input values 0x1,0x2 this gives 0x21. The loop steps by two, so
                             // an odd count leaves the last value unused.
                             nvBytearray[j] = (byte)(inputArray[i + 1] << 4);
-                            nvBytearray[j] += (inputArray[i]);
+                            nvBytearray[j] += inputArray[i];
                             j++;
                         }
                     }
@@ -323,12 +323,12 @@ namespace SwDownload
                         // not exceed MAX_IMAGE_DIGEST_ENTRY, or the index runs past nvBuffer and
                         // the catch returns false. Zero or less copies nothing.
                         int indexJ = nvNumBytes - 1;
-                        int temp = 0;
+                        int tempBufIndex = 0;
                         while (indexJ >= 0)
                         {
-                            tempBuf[temp] = nvBuffer[indexJ];
+                            tempBuf[tempBufIndex] = nvBuffer[indexJ];
                             indexJ--;
-                            temp++;
+                            tempBufIndex++;
                         }
                         
                         //Converts the bytes into a string in hexadecimal
@@ -564,7 +564,7 @@ namespace SwDownload
                 string imageFolderPath, imageFullPath;
                 const string TIMESTAMP_FILEPATH = "ImageTimestamp.dat";
                 string comportAtStart;
-                bool ImageRawProgramWasMadeForFirstTime = false;
+                bool bTimeStampsValid = false;
 
                 GlobalVariable.GetGlobalVariable("COMPORT_AT_START", out comportAtStart);
 
@@ -606,13 +606,13 @@ namespace SwDownload
                     // folder. When the file is missing, that validate call returns true without
                     // comparing anything.
                     phone.QPHONEMS_FFUToRawProgram(imageFullPath, imageFolderPath);
-                    ImageRawProgramWasMadeForFirstTime = ValidateImageTimeStamps(imageFolderPath);
+                    bTimeStampsValid = ValidateImageTimeStamps(imageFolderPath);
 
                 }
                 else
                 {
-                    ImageRawProgramWasMadeForFirstTime = ValidateImageTimeStamps(imageFolderPath);
-                    if (!ImageRawProgramWasMadeForFirstTime) //if the time stamps of the FFU, patch.xml and rawprogram0.xml have changed
+                    bTimeStampsValid = ValidateImageTimeStamps(imageFolderPath);
+                    if (!bTimeStampsValid) //if the time stamps of the FFU, patch.xml and rawprogram0.xml have changed
                     {
                         //delete the timestamp file
                         if (File.Exists(Path.Combine(imageFolderPath, TIMESTAMP_FILEPATH)))
@@ -625,18 +625,18 @@ namespace SwDownload
 
                         UpdateDebugWindow("Breaking down the FFU file\n");
                         phone.QPHONEMS_FFUToRawProgram(imageFullPath, imageFolderPath);
-                        ImageRawProgramWasMadeForFirstTime = ValidateImageTimeStamps(imageFolderPath);
+                        bTimeStampsValid = ValidateImageTimeStamps(imageFolderPath);
                         
                     }
                     // The existing-timestamp path returns here and skips the success message
                     // below.
-                    return ImageRawProgramWasMadeForFirstTime;
+                    return bTimeStampsValid;
 
                 }
 
-                UpdateDebugWindow(("\r\n FFUFile successfully broken down\n"));
+                UpdateDebugWindow("\r\n FFUFile successfully broken down\n");
 
-                return ImageRawProgramWasMadeForFirstTime;
+                return bTimeStampsValid;
 
             }
             catch (Exception exp)
@@ -672,10 +672,10 @@ namespace SwDownload
                     return false;
                 }
 
-                string escdir = Path.GetDirectoryName(rawprogramfile);
+                string rawProgramDir = Path.GetDirectoryName(rawprogramfile);
                 // A bare file name is resolved against the image folder and checked for existence.
                 // A path that has a directory part is passed through unchecked.
-                if (escdir.Length == 0)
+                if (rawProgramDir.Length == 0)
                 {
                     rawprogramfile = Path.Combine(imageFolderPath, rawprogramfile);
                     if (!File.Exists(rawprogramfile))
@@ -931,7 +931,7 @@ namespace SwDownload
                 string rawprogram_footer = "\n</data>";
                 string imageFolderPath;
                 string rawprogram_full_path;
-                string qcn_full_path;
+                string file_full_path;
 
                 GlobalVariable.GetGlobalVariable("BINARY_IMAGE_FOLDER_PATH", out imageFolderPath);
                 if (!Directory.Exists(imageFolderPath))
@@ -947,10 +947,10 @@ namespace SwDownload
                     return false;
                 }
 
-                qcn_full_path = Path.Combine(imageFolderPath, fileName);
-                if (!File.Exists(qcn_full_path))
+                file_full_path = Path.Combine(imageFolderPath, fileName);
+                if (!File.Exists(file_full_path))
                 {
-                    UpdateDebugWindow("The file does not exists: " + qcn_full_path + "\n");
+                    UpdateDebugWindow("The file does not exists: " + file_full_path + "\n");
                     return false;
                 }
 

@@ -48,11 +48,9 @@ namespace SwDownload
 
                 String strCommandLine = strCommand + " " + fastBootParams + " \"" + file + "\"";
 
-                string cmd = "";
-                cmd = strCommandLine;
 
             this.UpdateDebugWindow("Executing the command " + strCommandLine);
-                String strresponse = ExecuteCommand(cmd, timeoutMilliSecForEveryCommand);
+                String strresponse = ExecuteCommand(strCommandLine, timeoutMilliSecForEveryCommand);
                 // A response that does not match returns false with SwDownloadErrCode still 0,
                 // because ExecuteCommand reset it.
                 if (Regex.IsMatch(strresponse, fastbootFlashRegular) == true)
@@ -100,13 +98,11 @@ namespace SwDownload
                 strCommand += token;
 
                 String strCommandLine = strCommand + " reboot";
-                string cmd = "";
-                cmd = strCommandLine;
 
                 this.UpdateDebugWindow("Executing the command " + strCommandLine);
                 // Reboot always uses a fixed 1000 ms exit timeout, whatever the caller's other
                 // timeouts are.
-                String strresponse = ExecuteCommand(cmd, 1000);
+                String strresponse = ExecuteCommand(strCommandLine, 1000);
                 if (Regex.IsMatch(strresponse, fastbootRebootRegular) == true)
                 {
                     return true;
@@ -146,15 +142,15 @@ namespace SwDownload
                 {
                     //get the devices
                     String[] tokens = strresponse.Split('\n');
-                    foreach (String tokenFlash in tokens)
+                    foreach (String deviceLine in tokens)
                     {
                         // A line matches when it contains the token as a substring and the word
                         // "fastboot", as in "serial<tab>fastboot". An empty token matches every
                         // such line, and a token that is part of a longer serial matches that
                         // device too.
-                        if (tokenFlash.Contains(token) && tokenFlash.Contains("fastboot"))
+                        if (deviceLine.Contains(token) && deviceLine.Contains("fastboot"))
                         {
-                            this.UpdateDebugWindow("Device Found to be in ADB Mode : " + tokenFlash);
+                            this.UpdateDebugWindow("Device Found to be in ADB Mode : " + deviceLine);
                             return true;
                         }
                     }
@@ -270,9 +266,7 @@ namespace SwDownload
                 this.UpdateDebugWindow("Executing the command " + strCommand);
                 // Cleared here because the error-data handler appends to it during this call.
                 fastbootOutput = "";
-                string strresponse = ExecuteCommand_Asynch(strCommand, timeoutmsecs_ExitProcess, timeoutmsecs_Response);
-
-                RawRespString = strresponse;
+                RawRespString = ExecuteCommand_Asynch(strCommand, timeoutmsecs_ExitProcess, timeoutmsecs_Response);
 
                 // true only means the command finished within both timeouts. The response text is
                 // not checked, so the caller has to inspect RawRespString.
@@ -324,9 +318,7 @@ namespace SwDownload
                 strCommand += RawString;
 
                 this.UpdateDebugWindow("Executing the command " + strCommand);
-                string strresponse = ExecuteCommand(strCommand, timeoutmsecs);
-
-                RawRespString = strresponse;
+                RawRespString = ExecuteCommand(strCommand, timeoutmsecs);
                 // true whenever the command ran within the timeout, whatever it printed. The
                 // caller has to check RawRespString.
                 return true;
@@ -594,7 +586,7 @@ namespace SwDownload
                 String sSearchString = "finished. total time:";
                 // The time is the text after "finished. total time:" up to the first 's', so "
                 // 12.345s" gives 12.345.
-                strCompareString = input.Substring(input.IndexOf(sSearchString) + sSearchString.Length, input.Length - input.IndexOf(sSearchString) - sSearchString.Length); ;
+                strCompareString = input.Substring(input.IndexOf(sSearchString) + sSearchString.Length, input.Length - input.IndexOf(sSearchString) - sSearchString.Length);
 
                 if (strCompareString.Contains("s"))
                 {
@@ -643,21 +635,21 @@ namespace SwDownload
 
                 if (bUseDirectoryPathFromQMSCT == SelectOption.Yes)
                 {
-                    string strString = "";
-                    QC.QTMDotNetKernelInterface.GlobalVariable.GetGlobalVariable("BINARY_IMAGE_FOLDER_PATH", out strString);
-                    if (Directory.Exists(strString))
+                    string strImageFolderPath = "";
+                    QC.QTMDotNetKernelInterface.GlobalVariable.GetGlobalVariable("BINARY_IMAGE_FOLDER_PATH", out strImageFolderPath);
+                    if (Directory.Exists(strImageFolderPath))
                     {
                         // The fields themselves are overwritten with the combined path. When the
                         // folder is absolute, a repeat call leaves them as they are, since
                         // Path.Combine returns a rooted second argument unchanged.
-                        sCefsModemFileName = Path.Combine(strString, sCefsModemFileName);
-                        sPartitionFileName = Path.Combine(strString, sPartitionFileName);
+                        sCefsModemFileName = Path.Combine(strImageFolderPath, sCefsModemFileName);
+                        sPartitionFileName = Path.Combine(strImageFolderPath, sPartitionFileName);
                     }
                     else
                     {
                         SwDownloadErrCode = (int)SwDownloadErrorCodes.SWDOWNLOAD_FAIL_DIRECTORY_DOES_NOT_EXISTS;
                         Verify_Error_Type(selectADBDevice);
-                        throw new Exception("Directory: " + strString + " does not exists!");
+                        throw new Exception("Directory: " + strImageFolderPath + " does not exists!");
                     }
                 }
                 if (!File.Exists(sCefsModemFileName))
@@ -742,9 +734,9 @@ namespace SwDownload
                 if (portNumber > 1000)
                 {
                     portNumber = portNumber - 1000;
-                    int delayInmicrosecs = portNumber * offsetInMilliSecs;
-                    UpdateDebugWindow("Waiting for Milli Secs: " + delayInmicrosecs.ToString());
-                    System.Threading.Thread.Sleep(delayInmicrosecs);
+                    int delayInMilliSecs = portNumber * offsetInMilliSecs;
+                    UpdateDebugWindow("Waiting for Milli Secs: " + delayInMilliSecs.ToString());
+                    System.Threading.Thread.Sleep(delayInMilliSecs);
                 }
                 else
             {
@@ -779,14 +771,14 @@ namespace SwDownload
 
             try
             {
-                if((panel.Length>0))
+                if(panel.Length>0)
                 {
                     int panelNumber=Convert.ToInt32(panel);
                     if(panelNumber>0)
                     {
-                        int delayInmicrosecs = panelNumber * offsetInMilliSecs;
-                        UpdateDebugWindow("Panel Number " + panelNumber + " Waiting for Milli Secs: " + delayInmicrosecs.ToString());
-                        System.Threading.Thread.Sleep(delayInmicrosecs);
+                        int delayInMilliSecs = panelNumber * offsetInMilliSecs;
+                        UpdateDebugWindow("Panel Number " + panelNumber + " Waiting for Milli Secs: " + delayInMilliSecs.ToString());
+                        System.Threading.Thread.Sleep(delayInMilliSecs);
                     }
                     else
                     {
@@ -916,8 +908,6 @@ namespace SwDownload
                     System.IO.Directory.CreateDirectory(SwDownload_Log);
                 }
 
-                string fileNameWithDir = SwDownload_Log + fileName;
-
                 this.UpdateDebugWindow("---------------------------EnableQMSLLogging--------------------------");
 
                 // The suffix goes before the first ".txt", so "log.txt" with "7" becomes
@@ -944,9 +934,9 @@ namespace SwDownload
                     this.UpdateDebugWindow("Failed to get the file name");
                 }
             }
-            catch (Exception theExceptionException)
+            catch (Exception theException)
             {
-                this.UpdateDebugWindow(theExceptionException.Message);
+                this.UpdateDebugWindow(theException.Message);
             }
             return false;
         }
@@ -977,17 +967,17 @@ namespace SwDownload
                     // fewer than four words throw here, and only files found on disk count toward
                     // the totals.
                     string[] callbackStrings = information.Split(' ');
-                    string tempString = callbackStrings[1];
+                    string filePath = callbackStrings[1];
 
-                    if (File.Exists(tempString))
+                    if (File.Exists(filePath))
                     {
                         string timeTaken = callbackStrings[3];
                         int index = timeTaken.LastIndexOf("ms");
-                        string throughPut = timeTaken.Substring(0, index);
-                        totalTimeSpentInMilliSecs += Convert.ToInt32(throughPut);
+                        string timeTakenMilliSecs = timeTaken.Substring(0, index);
+                        totalTimeSpentInMilliSecs += Convert.ToInt32(timeTakenMilliSecs);
                         totalNumOfFiles++;
 
-                        System.IO.FileInfo fileInfo = new System.IO.FileInfo(tempString);
+                        System.IO.FileInfo fileInfo = new System.IO.FileInfo(filePath);
                         totalFilesSizeBytes += fileInfo.Length;
                     }
                 }
@@ -998,15 +988,15 @@ namespace SwDownload
         /// Drains up to five cached messages, oldest first, each followed by CRLF. The cache never
         /// holds more than five, so it is empty afterwards.
         /// </summary>
-        private void RecordCallBacks(out string outParam)
+        private void RecordCallBacks(out string callBackInfo)
         {
             int count;
-            outParam = "";
+            callBackInfo = "";
             count = 5;
             while (callBackCache.Count > 0 && count > 0)
             {
-                outParam += callBackCache.Dequeue();
-                outParam += "\r\n";
+                callBackInfo += callBackCache.Dequeue();
+                callBackInfo += "\r\n";
                 count--;
             }
         }
