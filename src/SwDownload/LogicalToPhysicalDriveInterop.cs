@@ -64,15 +64,15 @@ namespace SwDownload
                     STORAGE_DEVICE_NUMBER sdn = new STORAGE_DEVICE_NUMBER();
                     // The output buffer is sized to exactly one STORAGE_DEVICE_NUMBER, three ints,
                     // 12 bytes.
-                    int inBuffer = Marshal.SizeOf(sdn);
-                    IntPtr outBuffer = Marshal.AllocHGlobal(inBuffer);
+                    int outBufferSize = Marshal.SizeOf(sdn);
+                    IntPtr outBuffer = Marshal.AllocHGlobal(outBufferSize);
                     // Call the ioctl to figure out the physcial number
                     if (DeviceIoControl(hDevice,
                         (uint)IOCTL_STORAGE_GET_DEVICE_NUMBER,
                         IntPtr.Zero,
                         0,
                         outBuffer,
-                        inBuffer,
+                        outBufferSize,
                         out returned,
                         IntPtr.Zero))
                     {

@@ -215,18 +215,18 @@ namespace SwDownload
                             }
                             else
                             {
-                                foreach (String adnName in usbRoot.GetSubKeyNames())
+                                foreach (String parentKeyName in usbRoot.GetSubKeyNames())
                                 {
-                                    RegistryKey adnKey = usbRoot.OpenSubKey(adnName);
+                                    RegistryKey parentKey = usbRoot.OpenSubKey(parentKeyName);
                                     // Drops the last five characters of the interface instance
                                     // name to get the value compared with the parent device's
                                     // ParentIDPrefix.
                                     string strValueName = keyname.Substring(0, keyname.Length - 5);
-                                    if (strValueName.Equals(adnKey.GetValue(PARENT_ID_PREFIX)))
+                                    if (strValueName.Equals(parentKey.GetValue(PARENT_ID_PREFIX)))
                                     {
-                                        String[] adnValues = adnName.Split('&');
-                                        if (adnValues.Length >= 4)
-                                            return new PhysicalUSBAddress(adnValues[1], adnValues[3]);
+                                        String[] parentKeyParts = parentKeyName.Split('&');
+                                        if (parentKeyParts.Length >= 4)
+                                            return new PhysicalUSBAddress(parentKeyParts[1], parentKeyParts[3]);
                                     }
                                 }
                             }
@@ -282,27 +282,27 @@ namespace SwDownload
                                     // that the parent key stores as ParentIDPrefix.
                                     string strValueName = keyname.Replace("&0000", "");
                                     string strKeyName = rootKeyname.Replace("&MI_00", "");
-                                    RegistryKey adnRoot = usbRoot.OpenSubKey(strKeyName);
+                                    RegistryKey parentRoot = usbRoot.OpenSubKey(strKeyName);
 
-                                    if (adnRoot != null)
+                                    if (parentRoot != null)
                                     {
-                                        foreach (String adnName in adnRoot.GetSubKeyNames())
+                                        foreach (String parentKeyName in parentRoot.GetSubKeyNames())
                                         {
-                                            object parentIdPrefix = adnRoot.OpenSubKey(adnName).GetValue(PARENT_ID_PREFIX);
+                                            object parentIdPrefix = parentRoot.OpenSubKey(parentKeyName).GetValue(PARENT_ID_PREFIX);
                                             if (parentIdPrefix != null)
                                             {
                                                 UpdateDebugWindow(String.Format("{0} subKey: {1}\t parentIdPrefix: {2}\t ",
-                                                     strKeyName, adnName, parentIdPrefix.ToString()));
+                                                     strKeyName, parentKeyName, parentIdPrefix.ToString()));
                                                 if (strValueName.Equals(parentIdPrefix))
                                                 {
-                                                    String[] adnValues = adnName.Split('&');
+                                                    String[] parentKeyParts = parentKeyName.Split('&');
                                                     // A parent key name with fewer than four '&' parts
                                                     // ends the search with null rather than trying other
                                                     // keys.
-                                                    if (adnValues.Length < 4)
+                                                    if (parentKeyParts.Length < 4)
                                                         return null;
 
-                                                    return new PhysicalUSBAddress(adnValues[1], adnValues[3]);
+                                                    return new PhysicalUSBAddress(parentKeyParts[1], parentKeyParts[3]);
                                                 }
                                             }
                                         }
@@ -361,19 +361,19 @@ namespace SwDownload
                                     // the ParentIDPrefix value searched for.
                                     string strValueName = keyname.Substring(0, keyname.Length - 5);
                                     string strKeyName = rootKeyname.Replace(strMI, "");
-                                    RegistryKey adnRoot = usbRoot.OpenSubKey(strKeyName);
+                                    RegistryKey parentRoot = usbRoot.OpenSubKey(strKeyName);
 
-                                    if (adnRoot != null)
+                                    if (parentRoot != null)
                                     {
-                                        foreach (String adnName in adnRoot.GetSubKeyNames())
+                                        foreach (String parentKeyName in parentRoot.GetSubKeyNames())
                                         {
-                                            if (strValueName.Equals(adnRoot.OpenSubKey(adnName).GetValue(PARENT_ID_PREFIX)))
+                                            if (strValueName.Equals(parentRoot.OpenSubKey(parentKeyName).GetValue(PARENT_ID_PREFIX)))
                                             {
-                                                String[] adnValues = adnName.Split('&');
-                                                if (adnValues.Length < 4)
+                                                String[] parentKeyParts = parentKeyName.Split('&');
+                                                if (parentKeyParts.Length < 4)
                                                     return null;
 
-                                                return new PhysicalUSBAddress(adnValues[1], adnValues[3]);
+                                                return new PhysicalUSBAddress(parentKeyParts[1], parentKeyParts[3]);
                                             }
                                         }
                                     }
