@@ -9,8 +9,8 @@ using Xunit;
 namespace SwDownload.Tests
 {
     /// <summary>
-    /// Jobs 7 (digests of a flat build), 8 (meta-build upload from contents.xml) and the NV items of
-    /// job 11, run as the host runs them on the connected phone stand-in.
+    /// Digests of a flat build, meta-build upload from contents.xml and NV items, run as the host
+    /// runs them on the connected phone stand-in.
     /// </summary>
     public class DigestMetaBuildNvTests : IDisposable
     {

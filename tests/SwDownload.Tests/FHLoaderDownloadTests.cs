@@ -6,7 +6,7 @@ using Xunit;
 namespace SwDownload.Tests
 {
     /// <summary>
-    /// Jobs 20-23: FHLoaderDownload as the host runs it (one instance, BINARY_IMAGE_FOLDER_PATH set,
+    /// FHLoaderDownload as the host runs it (one instance, BINARY_IMAGE_FOLDER_PATH set,
     /// steps in sequence) with the fh_loader and QSaharaServer stand-ins from the test output folder.
     /// </summary>
     public class FHLoaderDownloadTests

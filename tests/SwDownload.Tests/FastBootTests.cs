@@ -10,7 +10,7 @@ using Xunit;
 namespace SwDownload.Tests
 {
     /// <summary>
-    /// Job 14 (fastboot flashing) through SwDownloadTest as the host runs it: the response regular
+    /// Fastboot flashing through SwDownloadTest as the host runs it: the response regular
     /// expressions hold their [QTMParameter] defaults, and `cmd` and `fastboot` are the stand-ins in
     /// stubs/bin, whose phone has the serial Serial.
     /// </summary>

@@ -7,7 +7,8 @@ using Xunit;
 namespace SwDownload.Tests
 {
     /// <summary>
-    /// Jobs 3, 6, 9, 10, 12, 13, 17 and 18: files sent to and read from the stand-in phone.
+    /// Files sent to and read from the stand-in phone: multi-image and flat-build uploads, sector
+    /// blocks, user partitions, QCN backup and restore, QPST-era files, WP8 files and FFU break-down.
     /// </summary>
     public class PhoneImageTests : PhoneTests
     {

@@ -5,7 +5,8 @@ using Xunit;
 namespace SwDownload.Tests
 {
     /// <summary>
-    /// Jobs 1, 2, 4, 5, 11 (settings and SPC) and 15 on the stand-in phone, which sits on port 1.
+    /// Connecting, Sahara and Firehose sessions, download mode and resets, Firehose settings, SIM
+    /// settings and SPC, and library logging on the stand-in phone, which sits on port 1.
     /// </summary>
     public class PhoneSessionTests : PhoneTests
     {

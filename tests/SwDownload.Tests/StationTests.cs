@@ -9,8 +9,8 @@ using Xunit;
 namespace SwDownload.Tests
 {
     /// <summary>
-    /// Jobs 16 (station timing and bookkeeping) and 19 (rawprogram entries), and the port check of
-    /// job 1 that runs without a phone.
+    /// Station timing and bookkeeping, rawprogram entries, and the port check that runs without a
+    /// phone.
     /// </summary>
     public class StationTests
     {

@@ -12,7 +12,7 @@ using Xunit;
 namespace SwDownload.Tests
 {
     /// <summary>
-    /// Folders and files the tests make for the jobs to work on.
+    /// Folders and files the tests make for the test classes to work on.
     /// </summary>
     static class TestFiles
     {
