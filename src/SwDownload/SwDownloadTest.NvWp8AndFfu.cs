@@ -615,12 +615,12 @@ namespace SwDownload
                     if (!bTimeStampsValid) //if the time stamps of the FFU, patch.xml and rawprogram0.xml have changed
                     {
                         //delete the timestamp file
-                        if (File.Exists(Path.Combine(imageFolderPath, TIMESTAMP_FILEPATH)))
+                        if (File.Exists(ImageTimeStampFullPath))
                         {
                             // Deleting the stale timestamp file makes the next
                             // ValidateImageTimeStamps call rebuild it, and report true, from the
                             // freshly split output.
-                            File.Delete(Path.Combine(imageFolderPath, TIMESTAMP_FILEPATH));
+                            File.Delete(ImageTimeStampFullPath);
                         }
 
                         UpdateDebugWindow("Breaking down the FFU file\n");
