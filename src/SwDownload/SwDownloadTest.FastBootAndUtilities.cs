@@ -48,7 +48,6 @@ namespace SwDownload
 
                 String strCommandLine = strCommand + " " + fastBootParams + " \"" + file + "\"";
 
-
             this.UpdateDebugWindow("Executing the command " + strCommandLine);
                 String strresponse = ExecuteCommand(strCommandLine, timeoutMilliSecForEveryCommand);
                 // A response that does not match returns false with SwDownloadErrCode still 0,
